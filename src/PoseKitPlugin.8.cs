@@ -103,7 +103,7 @@ namespace GT3PoseKit
                 _repoText = t.Text;
             });
 
-            UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, ConfigureRepoGrid);
+            UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, BuildRepoButtons);
         }
 
         void ShowRepoButtons(bool asking, bool offerReplace)

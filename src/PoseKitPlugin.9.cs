@@ -134,7 +134,7 @@ namespace GT3PoseKit
             {
                 bw.ButtonText.text = label;
                 bw.ButtonImage.color = col;
-                bw.AddButtonListener(w => act());
+                bw.AddButtonListener((w, e) => RunTabletClick(act));
             };
             UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, (GridLayoutWidget grid) =>
             {
@@ -147,29 +147,10 @@ namespace GT3PoseKit
                     // This copies the loop variable so each button's lambda keeps its own slot
                     // number and not the value i ends on.
                     int slot = i;
-                    grid.AddChild((ButtonWidget bw) =>
-                    {
-                        setup(bw, "", ColNav, () => PickTabletSkin(slot));
-                        _tabletSkinButtons.Add(bw.gameObject);
-                        _tabletSkinPaints.Add(VrPaint.Of(bw));
-                    });
+                    grid.AddChild((ButtonWidget bw) => AddTabletSkinButton(bw, slot, setup));
                 }
             });
-            UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, (GridLayoutWidget grid) =>
-            {
-                Place(grid.GetComponent<RectTransform>(), 1f, new Vector2(1100, 60), new Vector2(0, -gridH / 2f - 40f));
-                grid.SetGrid(2, 1);
-                System.Action<string, string, int> nav = (key, caption, step) =>
-                {
-                    grid.AddChild((ButtonWidget bw) =>
-                    {
-                        setup(bw, caption, ColNav, () => { _tabletPage += step; RefreshSkinTablet(); });
-                        _tabletNav[key] = bw.gameObject;
-                    });
-                };
-                nav("prev", "< Prev", -1);
-                nav("next", "Next >", 1);
-            });
+            UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, (GridLayoutWidget grid) => BuildTabletNav(grid, setup));
         }
 
         // The page count, never below one so the title reads "page 1 of 1" while there is nothing to show.
@@ -345,36 +326,10 @@ namespace GT3PoseKit
                 Logger.LogError("VR editor: panel canvas not found");
                 return;
             }
-            // The title: what the player is editing.
-            UiWidget.CreateAndConfigureWidget<TextWidget>(canvas.gameObject, (TextWidget tw) =>
-            {
-                Place(tw.GetComponent<RectTransform>(), 1f, new Vector2(1100, 100), new Vector2(0, 200));
-                tw.Text.resizeTextMaxSize = 20;
-                tw.Text.horizontalOverflow = HorizontalWrapMode.Overflow;
-                _vrLabels.Add(tw.Text);
-            });
-            float gridH = 264.85715f;
-            UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, (GridLayoutWidget grid) =>
-            {
-                Place(grid.GetComponent<RectTransform>(), 1f, new Vector2(1100, gridH), Vector2.zero);
-                grid.SetGrid(3, 1);
-                System.Action<string, System.Action> button = (caption, act) =>
-                {
-                    grid.AddChild((ButtonWidget bw) =>
-                    {
-                        bw.ButtonText.text = caption;
-                        bw.ButtonImage.color = ColNav;
-                        // Every editor button goes through VrClick, so errors reach the panel and
-                        // the panel refreshes after each press.
-                        bw.AddButtonListener(w => VrClick(act));
-                        _vrPaints.Add(VrPaint.Of(bw));
-                    });
-                };
-                // Null means no hand is skipped, so any held gun counts.
-                button("Use held gun", () => VrUseHeldGun(null));
-                button("Target: next", () => VrCycleTarget(1));
-                button("Slot: next", () => VrCycleSlot(1));
-            });
+            // The status line, then the full button grid whose labels and paints VrRefresh reads by key.
+            UiWidget.CreateAndConfigureWidget<TextWidget>(canvas.gameObject, BuildVrStatus);
+            float gridH = 420f;
+            UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, (GridLayoutWidget grid) => BuildVrGrid(grid, gridH));
         }
 
         private static Color Hex(int rgb)

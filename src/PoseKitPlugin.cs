@@ -11,7 +11,7 @@ using HarmonyLib;
 using JerryGloves;
 using UnityEngine;
 using UnityEngine.UI;
-using Sodalite.UIWidgets;
+using Sodalite.UiWidgets;
 using Sodalite;
 
 namespace GT3PoseKit
@@ -147,6 +147,7 @@ namespace GT3PoseKit
         private static readonly string[] SkinKinds;
         private static readonly Dictionary<string, string> SkinKindFile;
         private const int TabletPerPage = 12;
+        private const int TabletColumns = 4;
         private object _tabletApi;
         private GameObject _tablet;
         private Text _tabletTitle;
@@ -595,6 +596,68 @@ namespace GT3PoseKit
                 foreach (string name in set.match.objectNames)
                     if (string.Equals(name, o.gameObject.name, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
+        }
+
+        static PoseKitPlugin()
+        {
+            GesturePreset = new Dictionary<string, string> { { "ThumbsUp", "ThumbsUp" }, { "Grip", "Grip" }, { "FingerGun", "FingerGun" }, { "Point", "Point" } };
+            // Texture slots are tried in order: the Standard names first, then the Alloy ones the glove uses.
+            BaseProps = new[] { "_MainTex", "_BaseMap" };
+            PackedProps = new[] { "_SpecTex", "_MetallicGlossMap" };
+            NormalProps = new[] { "_BumpMap", "_NormalMap" };
+            EmissionProps = new[] { "_EmissionMap", "_Illum" };
+            ReportProps = new[] { "_Color", "_MainTex", "_BaseMap", "_SpecTex", "_MetallicGlossMap", "_Metal", "_Metallic", "_Specularity",
+                "_Roughness", "_Glossiness", "_Occlusion", "_BumpMap", "_BumpScale", "_EmissionMap", "_EmissionColor", "_Cutoff" };
+            EventKinds = new[] { "MagRelease", "SlideRelease" };
+            _slideReleased = new List<FVRFireArm>();
+            Slots = new[] { "IdleL", "IdleR", "ForeL", "ForeR", "FireStartL", "FireStartR", "FireEndL", "FireEndR" };
+            LockedHpiField = AccessTools.Field(typeof(HandsPoseSystem), "lockedHpi");
+            SkinKinds = new[] { "base", "packed", "normal", "emission", "model" };
+            // Each stem is one SkinMapKind recognises again as the same kind.
+            SkinKindFile = new Dictionary<string, string> { { "base", "basecolor" }, { "packed", "packed" }, { "normal", "normal" }, { "emission", "emission" } };
+            VrGunSlots = new[] { "IdleL", "IdleR", "ForeL", "ForeR", "FireStartL", "FireStartR", "FireEndL", "FireEndR",
+                "MagReleaseL", "MagReleaseR", "SlideReleaseL", "SlideReleaseR" };
+            VrOtherSlots = new[] { "IdleL", "IdleR", "ForeL", "ForeR" };
+            VrMagSlots = new[] { "IdleL", "IdleR", "RetainL", "RetainR", "InsertL", "InsertR" };
+            RackRe = new Regex("slide|bolt|handle|charg|pump|rack|cocking", RegexOptions.IgnoreCase);
+            // Degrees for Step and the turns, millimetres for Move; index 1 is the starting "Step 5".
+            VrSteps = new[] { 1f, 5f, 15f };
+            // Rows: fingers base/mid/tip, thumb base/mid/tip, index (null: as the fingers), extra thumb spread.
+            VrPresets = new Dictionary<string, float[][]>
+            {
+                { "Open", new[] { new[] { 0f, 0f, 0f }, new[] { 0f, 0f, 0f }, null, new[] { 0f } } },
+                { "Relaxed", new[] { new[] { 20f, 25f, 15f }, new[] { 10f, 10f, 5f }, null, new[] { 5f } } },
+                { "Grip", new[] { new[] { 55f, 65f, 40f }, new[] { 25f, 30f, 20f }, null, new[] { 20f } } },
+                { "Fist", new[] { new[] { 85f, 100f, 70f }, new[] { 40f, 45f, 40f }, null, new[] { 30f } } },
+                { "Point", new[] { new[] { 85f, 100f, 70f }, new[] { 40f, 45f, 40f }, new[] { 0f, 0f, 0f }, new[] { 30f } } },
+                { "Trigger", new[] { new[] { 70f, 80f, 50f }, new[] { 20f, 20f, 15f }, new[] { 35f, 45f, 25f }, new[] { 10f } } },
+                // The gestures' own shapes: a fist with the thumb out, and a fist with the index and thumb out.
+                { "ThumbsUp", new[] { new[] { 85f, 100f, 70f }, new[] { 0f, 0f, 0f }, null, new[] { -10f } } },
+                { "FingerGun", new[] { new[] { 85f, 100f, 70f }, new[] { 0f, 0f, 0f }, new[] { 0f, 0f, 0f }, new[] { 0f } } }
+            };
+            ColNav = Hex(0x3A4A5C);
+            ColPose = Hex(0x2E7D4F);
+            ColPreset = Hex(0x5B4A8A);
+            ColFinger = Hex(0x2F6E8E);
+            ColKnuckle = Hex(0x3F7F7A);
+            ColRotate = Hex(0x9A5B2E);
+            ColMove = Hex(0x7A6A2A);
+            ColTurn = Hex(0x8A3E5A);
+            ColSession = Hex(0x555555);
+        }
+
+        // A message for the player: the loader shows this level on screen.
+        private void Notify(string message)
+        {
+            Logger.LogMessage(message);
+        }
+
+        // Hands[0] is the left hand; null when there is no player or no such hand.
+        private static FVRViveHand FindHand(bool left)
+        {
+            FVRMovementManager mm = GM.CurrentMovementManager;
+            if (mm == null || mm.Hands == null || mm.Hands.Length < 2) return null;
+            return mm.Hands[left ? 0 : 1];
         }
     }
 }

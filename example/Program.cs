@@ -1,0 +1,96 @@
+// The start: loads the plug-in into the scene (see Scene.cs), then runs frames at 90 fps and reads typed commands.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FistVR;
+using Sodalite.Api;
+using Sodalite.UiWidgets;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Program
+    {
+        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | click <button label> | frames N | quit";
+
+        public static int Main(string[] args)
+        {
+            string game = Path.Combine(Directory.GetCurrentDirectory(), "game");
+            for (int i = 0; i + 1 < args.Length; i++)
+                if (args[i] == "--game") game = Path.GetFullPath(args[i + 1]);
+            Scene scene = Scene.Start(game);
+            Console.WriteLine("Game folder: " + game);
+            Console.WriteLine(Help);
+            BlockingCollection<string> lines = new BlockingCollection<string>();
+            Thread reader = new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null) lines.Add(line);
+                lines.CompleteAdding();
+            });
+            reader.IsBackground = true;
+            reader.Start();
+            // Frames run at 90 per second between commands, so the bridge answers while the console waits.
+            while (!lines.IsCompleted)
+            {
+                string cmd;
+                if (lines.TryTake(out cmd, 11))
+                {
+                    if (cmd.Trim() == "quit") break;
+                    try { Run(scene, cmd.Trim()); }
+                    catch (Exception ex) { Console.WriteLine("! " + ex.Message); }
+                }
+                else Frames.Run(1);
+            }
+            Scene.Reset();
+            return 0;
+        }
+
+        public static void Run(Scene scene, string cmd)
+        {
+            string[] w = cmd.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) return;
+            string rest = cmd.Substring(w[0].Length).Trim();
+            switch (w[0])
+            {
+                case "key":
+                    Frames.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
+                    Frames.Run(1);
+                    break;
+                case "wrist":
+                    WristMenuButton b = WristMenuAPI.Buttons.FirstOrDefault(x => x.Text == rest);
+                    if (b == null) throw new Exception("no wrist button '" + rest + "'");
+                    b.Press(scene.Hand(false));
+                    Frames.Run(1);
+                    break;
+                case "grab":
+                    FVRViveHand hand = scene.Hand(w[1] == "L");
+                    FVRPhysicalObject item = scene.Items.FirstOrDefault(x => x != null && !x.IsHeld && x.ObjectWrapper.ItemID == w[2]);
+                    if (item == null) item = scene.Spawn(w[2]);
+                    FVRInteractiveObject grip = item;
+                    if (w.Length > 3 && w[3] == "pump") grip = item.GetComponentInChildren<FVRAlternateGrip>(true);
+                    grip.BeginInteraction(hand);
+                    Frames.Run(1);
+                    break;
+                case "release":
+                    FVRViveHand h = scene.Hand(w[1] == "L");
+                    if (h.CurrentInteractable != null) h.CurrentInteractable.EndInteraction(h);
+                    Frames.Run(1);
+                    break;
+                case "click":
+                    ButtonWidget bw = UnityEngine.Object.FindObjectsOfType<ButtonWidget>().FirstOrDefault(x => x.ButtonText.text == rest);
+                    if (bw == null || !bw.Press()) throw new Exception("no button '" + rest + "' on an open panel");
+                    Frames.Run(1);
+                    break;
+                case "frames":
+                    Frames.Run(int.Parse(rest));
+                    break;
+                default:
+                    Console.WriteLine(Help);
+                    break;
+            }
+        }
+    }
+}
