@@ -159,7 +159,7 @@ namespace UnityEngine
                 List<FieldInfo> list = new List<FieldInfo>();
                 foreach (Type t in chain)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsNotSerialized && Serializable(f.FieldType))
+                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && Serializable(f.FieldType))
                             list.Add(f);
                 found = list.ToArray();
                 Fields[type] = found;
@@ -177,7 +177,7 @@ namespace UnityEngine
                 || typeof(Object).IsAssignableFrom(t) || t.Assembly == typeof(object).Assembly)
                 return false;
             // The engine's structs (vectors, quaternions, colours) count as serializable.
-            return (t.Attributes & TypeAttributes.Serializable) != 0 || (t.IsValueType && t.Namespace == "UnityEngine");
+            return t.IsDefined(typeof(SerializableAttribute), false) || (t.IsValueType && t.Namespace == "UnityEngine");
         }
 
         static Type ElementOf(Type t)
