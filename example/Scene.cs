@@ -51,6 +51,9 @@ namespace Example
             Paths.PluginPath = Path.Combine(gameDir, "BepInEx", "plugins");
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
+            // The loader loads every plug-in it finds; the other mods' stand-ins are there too.
+            System.Reflection.Assembly.Load("OtherMods");
+            System.Reflection.Assembly.Load("H3MP");
             Scene s = new Scene();
             s.Plugin = new GameObject("BepInEx_Manager").AddComponent<PoseKitPlugin>();
             s.Build();
@@ -79,13 +82,20 @@ namespace Example
                 hand.PalmTransform = hand.transform;
                 hand.PointingTransform = hand.transform;
                 Hands[i] = hand;
-                Gloves[i] = BuildGlove(hand, left);
+                Gloves[i] = BuildGlove(hand.transform, hand, left);
             }
             Hands[0].OtherHand = Hands[1];
             Hands[1].OtherHand = Hands[0];
             body.LeftHand = Hands[0].transform;
             body.RightHand = Hands[1].transform;
             player.AddComponent<FVRMovementManager>().Hands = Hands;
+
+            // The glove mod's own item: its prefab holds both gloves, and multiplayer copies are made from it.
+            GameObject gloves = new GameObject("GlovesTan3");
+            gloves.SetActive(false);
+            BuildGlove(gloves.transform, null, true);
+            BuildGlove(gloves.transform, null, false);
+            IM.SpawnerIDs["GlovesTan3"] = new ItemSpawnerID { MainObject = new FVRObject { ItemID = "GlovesTan3", Prefab = gloves } };
 
             Register(HandgunId, "Glock 17", FVRObject.ObjectCategory.Firearm, () => Handgun(HandgunId, "Glock 17"));
             Register(LookAlikeId, "Glock 18", FVRObject.ObjectCategory.Firearm, () => Handgun(LookAlikeId, "Glock 18"));
@@ -183,12 +193,12 @@ namespace Example
 
         // A glove as the glove mod makes one: the wrist bone hand_S with its forearm twist bones and five fingers of
         // three joints, a skinned mesh on those bones with the glove's textured material, and an idle pose.
-        static HandsPoseSystem BuildGlove(FVRViveHand hand, bool left)
+        static HandsPoseSystem BuildGlove(Transform holder, FVRViveHand hand, bool left)
         {
             string side = left ? "L" : "R";
             float mirror = left ? -1f : 1f;
             GameObject root = new GameObject("GlovesTan3_" + side);
-            root.transform.SetParent(hand.transform, false);
+            root.transform.SetParent(holder, false);
             GameObject anim = new GameObject("HandAnim");
             anim.transform.SetParent(root.transform, false);
             Transform wrist = new GameObject("hand_" + side).transform;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
 using Sodalite.Api;
 using Sodalite.ModMenu;
 using BepInEx;
@@ -549,6 +550,14 @@ namespace GT3PoseKit
             catch (Exception ex) { Logger.LogWarning("Grab snapping for posed items unavailable (Harmony patch failed): " + ex.Message); }
             try { InstallPosedOnlyTnh(); }
             catch (Exception ex) { Logger.LogWarning("Posed weapons only (Take and Hold) unavailable (Harmony patch failed): " + ex.Message); }
+            try { InstallPosedOnlySr(); }
+            catch (Exception ex) { Logger.LogWarning("Posed weapons only (Supply Raid) unavailable (Harmony patch failed): " + ex.Message); }
+            // Found by name, as the other mods are, so H3MP's types are only loaded when it is there.
+            if (AccessTools.TypeByName("H3MP.Mod") != null)
+            {
+                try { InstallGloveSync(); }
+                catch (Exception ex) { Logger.LogWarning("H3MP glove sync unavailable (Harmony patch failed): " + ex.Message); }
+            }
             try { RegisterWristMenu(); }
             catch (Exception ex) { Logger.LogWarning("Sodalite wrist menu unavailable, hotkeys only: " + ex.Message); }
             if (_bridgeEnabled.Value)
@@ -607,6 +616,12 @@ namespace GT3PoseKit
         void OnDestroy()
         {
             if (_server != null) _server.Stop();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void InstallGloveSync()
+        {
+            H3MPGloveSync.Install(gameObject, Logger, new Harmony("gt3posekit.loader.h3mp"));
         }
 
         static JerryGloves.HandPoseItem DirectHpi(Transform t)
