@@ -13,7 +13,7 @@ namespace Example
 {
     public static class Program
     {
-        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | click <button label> | frames N | quit";
+        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | click <button label> | frames N | tnh start|end | loot | h3mp host|leave | quit";
 
         public static int Main(string[] args)
         {
@@ -88,7 +88,7 @@ namespace Example
                     Frames.Run(int.Parse(rest));
                     break;
                 default:
-                    Console.WriteLine(Help);
+                    if (!ModCommands.Run(scene, w)) Console.WriteLine(Help);
                     break;
             }
         }
