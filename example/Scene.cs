@@ -136,6 +136,8 @@ namespace Example
             mount.SetParent(go.transform, false);
             mount.localPosition = new Vector3(0f, -0.03f, -0.02f);
             gun.MagazineMountPos = mount;
+            BoxCollider grip = go.AddComponent<BoxCollider>();
+            grip.size = new Vector3(0.03f, 0.14f, 0.2f);
             return gun;
         }
 
@@ -146,6 +148,10 @@ namespace Example
             Part(go.transform, "Receiver", Vector3.zero, new Vector3(0.05f, 0.08f, 0.9f));
             Transform pump = Part(go.transform, "Pump", new Vector3(0f, -0.02f, 0.35f), new Vector3(0.05f, 0.05f, 0.2f));
             pump.gameObject.AddComponent<TubeFedShotgunHandle>().PrimaryObject = gun;
+            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+            body.radius = 0.04f;
+            body.height = 0.9f;
+            body.direction = 2;
             return gun;
         }
 

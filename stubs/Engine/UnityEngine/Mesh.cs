@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mesh, BoneWeight and MeshFilter (UnityEngine): vertex data kept on the CPU with Unity's
+// Stand-in for Unity's Mesh, BoneWeight, Bounds and MeshFilter (UnityEngine): vertex data kept on the CPU with Unity's
 // rules (copies in and out, per-vertex arrays must match the vertex count, an unreadable mesh reads as empty).
 using System;
 
@@ -8,6 +8,12 @@ namespace UnityEngine
     {
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
         public float weight0, weight1, weight2, weight3;
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center, size;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
     }
 
     public sealed class Mesh : Object
@@ -25,6 +31,9 @@ namespace UnityEngine
         public bool isReadable { get; set; } = true;
 
         public int vertexCount { get { return verts.Length; } }
+
+        // Kept from the vertices when they are set, and readable even when the mesh is not, as in Unity.
+        public Bounds bounds { get; set; }
 
         // The stand-in keeps one triangle list, i.e. one submesh.
         public int subMeshCount { get { return 1; } }
@@ -46,6 +55,7 @@ namespace UnityEngine
                     Resize(ref weights, v.Length);
                 }
                 verts = (Vector3[])v.Clone();
+                RecalculateBounds();
             }
         }
 
@@ -88,6 +98,7 @@ namespace UnityEngine
             cols = new Color32[0];
             weights = new BoneWeight[0];
             tris = new int[0];
+            bounds = new Bounds();
         }
 
         // Area-weighted face normals summed per vertex, with Unity's clockwise winding.
@@ -104,8 +115,19 @@ namespace UnityEngine
             norms = n;
         }
 
-        // Bounds, tangents and dynamic buffers only matter to a GPU; the stand-in keeps none.
-        public void RecalculateBounds() { }
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = new Bounds(); return; }
+            Vector3 lo = verts[0], hi = verts[0];
+            foreach (Vector3 v in verts)
+            {
+                lo = new Vector3(Mathf.Min(lo.x, v.x), Mathf.Min(lo.y, v.y), Mathf.Min(lo.z, v.z));
+                hi = new Vector3(Mathf.Max(hi.x, v.x), Mathf.Max(hi.y, v.y), Mathf.Max(hi.z, v.z));
+            }
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
+        // Tangents and dynamic buffers only matter to a GPU; the stand-in keeps none.
         public void RecalculateTangents() { }
         public void MarkDynamic() { }
 
