@@ -17,10 +17,13 @@ namespace Example
 
         public static int Main(string[] args)
         {
-            string game = Path.Combine(Directory.GetCurrentDirectory(), "game");
+            string game = Path.Combine(Directory.GetCurrentDirectory(), "game"), repo = null;
             for (int i = 0; i + 1 < args.Length; i++)
+            {
                 if (args[i] == "--game") game = Path.GetFullPath(args[i + 1]);
-            Scene scene = Scene.Start(game);
+                if (args[i] == "--repo") repo = Path.GetFullPath(args[i + 1]);
+            }
+            Scene scene = Scene.Start(game, repo);
             Console.WriteLine("Game folder: " + game);
             Console.WriteLine(Help);
             BlockingCollection<string> lines = new BlockingCollection<string>();

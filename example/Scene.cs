@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
+using ContentRepository;
 using FistVR;
 using GT3PoseKit;
 using HarmonyLib;
@@ -31,10 +32,15 @@ namespace Example
 
         public FVRViveHand Hand(bool left) { return Hands[left ? 0 : 1]; }
 
+        // The repository stand-in of this run, if it was given a folder.
+        public static RepoServer Repo;
+
         // Everything a run leaves behind goes, so the next start begins from nothing.
         public static void Reset()
         {
             Frames.Reset();
+            if (Repo != null) Repo.Dispose();
+            Repo = null;
             new Harmony("example.host").UnpatchAll();
             IM.OD.Clear();
             IM.SpawnerIDs.Clear();
@@ -44,13 +50,24 @@ namespace Example
         }
 
         // The loader's part: its folders under the game folder, then the plug-in made as it makes plug-ins.
-        public static Scene Start(string gameDir)
+        public static Scene Start(string gameDir, string repoFolder = null)
         {
             Reset();
             Paths.ConfigPath = Path.Combine(gameDir, "BepInEx", "config");
             Paths.PluginPath = Path.Combine(gameDir, "BepInEx", "plugins");
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
+            // A run never asks the real repository host for pose updates: given a folder, the check asks the
+            // repository stand-in serving it; without one the check is off, unless the config already points it
+            // at this machine.
+            string cfg = Path.Combine(Paths.ConfigPath, "gt3posekit.loader.cfg");
+            if (repoFolder != null)
+            {
+                Repo = new RepoServer(repoFolder);
+                File.AppendAllText(cfg, "\n[Pose updates]\nCheckAtStart = true\nApiAddress = " + Repo.Address + "\n");
+            }
+            else if (!File.Exists(cfg) || !File.ReadAllText(cfg).Contains("ApiAddress = http://127.0.0.1:"))
+                File.AppendAllText(cfg, "\n[Pose updates]\nCheckAtStart = false\n");
             Scene s = new Scene();
             s.Plugin = new GameObject("BepInEx_Manager").AddComponent<PoseKitPlugin>();
             s.Build();
