@@ -57,6 +57,8 @@ namespace FistVR
         public FireArmMagazineType MagazineType;
         // The item's prefab; the game loads it from its bundle, here the host gives it.
         public GameObject Prefab;
+        // True for items a content mod added rather than the game itself.
+        public bool IsModContent;
 
         public GameObject GetGameObject() { return Prefab; }
     }
