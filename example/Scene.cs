@@ -105,6 +105,8 @@ namespace Example
             FVRObject o = IM.OD[id];
             FVRPhysicalObject item = builders[id]();
             item.ObjectWrapper = o;
+            // The game's items move by physics.
+            item.gameObject.AddComponent<Rigidbody>();
             Items.Add(item);
             return item;
         }

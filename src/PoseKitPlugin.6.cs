@@ -461,8 +461,8 @@ namespace GT3PoseKit
             {
                 if (hpi == null) continue;
                 // Only injected or support items are destroyed; the game's own hand pose items
-                // stay.
-                if (hpi.gameObject.name == InjectedName || hpi.gameObject.name == SupportName) Destroy(hpi.gameObject);
+                // stay, and at once, so the next Update injects a held gun again instead of finding it posed.
+                if (hpi.gameObject.name == InjectedName || hpi.gameObject.name == SupportName) DestroyImmediate(hpi.gameObject);
             }
             _supportOn.Clear();
             _injected.Clear();
