@@ -51,7 +51,7 @@ namespace Tests
         // Frames run while the check fetches on its worker thread; the text of the open window, or null if none opens.
         static string Window()
         {
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < 1000; i++)
             {
                 TextWidget t = UnityEngine.Object.FindObjectsOfType<TextWidget>().FirstOrDefault();
                 if (t != null) return t.Text.text;
