@@ -2,6 +2,9 @@ using BepInEx;
 using JerryGloves;
 using UnityEngine;
 
+// The tests read and write glove models through Glb itself.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace GT3PoseKit
 {
     public partial class PoseKitPlugin : BaseUnityPlugin

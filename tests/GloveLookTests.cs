@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using GT3PoseKit;
@@ -228,6 +230,63 @@ namespace Tests
                 Assert.Contains("ShoulderRight = 0.180, -0.200, -0.050", cfg);
                 Assert.Contains("ArmOrientation = TowardShoulder", cfg);
             }
+        }
+
+        // Needs the editor bridge's HandleRequest (issue 4): on its own branch the placeholder answers 500.
+        [Fact]
+        public void GloveModelRouteAndModelUpload()
+        {
+            using (Host h = new Host().Start())
+            {
+                HttpResponseMessage r = h.Http(HttpMethod.Get, "/glovemodel");
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+                Assert.True(Glb.Read(Convert.FromBase64String(JsonUtility.FromJson<SkinFileData>(r.Content.ReadAsStringAsync().Result).data)).Has("L"));
+                r = h.Http(HttpMethod.Post, "/skinfile?name=Mine&kind=model", "{\"data\":\"aGVsbG8gd29ybGQ=\"}");
+                Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
+                Assert.Contains("That model can't be used", r.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void RigReadsBackAndATruncatedFileIsRefused()
+        {
+            using (Host h = new Host().Start())
+            {
+                byte[] glb = Rig(h);
+                Glb.Model m = Glb.Read(glb);
+                Assert.Equal(new[] { "L", "R" }, m.parts.Select(p => p.side));
+                for (int s = 0; s < 2; s++)
+                {
+                    SkinnedMeshRenderer g = Glove(h, s == 0);
+                    Assert.Equal(g.sharedMesh.vertexCount, m.parts[s].VertexCount);
+                    for (int b = 0; b < g.bones.Length; b++)
+                    {
+                        Assert.Equal(g.bones[b].name, m.parts[s].jointName[b]);
+                        Matrix4x4 at = g.sharedMesh.bindposes[b].inverse;
+                        for (int k = 0; k < 3; k++) Assert.Equal(new[] { at.m03, at.m13, at.m23 }[k], m.parts[s].jointPos[b][k], 5);
+                    }
+                }
+                Assert.Contains("cut short", Assert.Throws<InvalidDataException>(() => Glb.Read(glb.Take(glb.Length - 16).ToArray())).Message);
+            }
+        }
+
+        [Fact]
+        public void FitSimilarityRecoversAFitAndMeasuresAMisfit()
+        {
+            double[] rot = { 0, -1, 0, 1, 0, 0, 0, 0, 1 };
+            List<double[]> src = new List<double[]> { new[] { 0.0, 0, 0 }, new[] { 1.0, 0, 0 }, new[] { 0, 2.0, 0 }, new[] { 0, 0, 3.0 }, new[] { 1.0, 1, 1 } };
+            List<double[]> dst = src.Select(p => Glb.Apply(rot, p).Select((x, k) => 2.5 * x + new[] { 1.0, -2, 3 }[k]).ToArray()).ToList();
+            double s, residual;
+            double[] r, t;
+            // dst = 2.5 R src + (1, -2, 3), R a quarter turn round z; then one point pulled off.
+            Glb.FitSimilarity(src, dst, out s, out r, out t, out residual);
+            Assert.Equal(2.5, s, 9);
+            for (int i = 0; i < 9; i++) Assert.Equal(rot[i], r[i], 9);
+            Assert.Equal(new[] { 1.0, -2, 3 }, t.Select(x => Math.Round(x, 9)));
+            Assert.True(residual < 1e-9);
+            dst[4] = new[] { 5.0, 5, 5 };
+            Glb.FitSimilarity(src, dst, out s, out r, out t, out residual);
+            Assert.True(residual > 0.5);
         }
     }
 }
