@@ -51,12 +51,11 @@ namespace Tests
             h.Run("frames 2");
         }
 
-        // The .glb the bridge's /glovemodel route answers with, from that route's own handler.
+        // The .glb the bridge's /glovemodel route answers with.
         static byte[] Rig(Host h)
         {
-            object[] a = { "GET", "/glovemodel", new Dictionary<string, string>(), null, 0, null };
-            typeof(PoseKitPlugin).GetMethod("HandleSkinRequest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h.Scene.Plugin, a);
-            return Convert.FromBase64String(JsonUtility.FromJson<SkinFileData>((string)a[5]).data);
+            string json = h.Http(System.Net.Http.HttpMethod.Get, "/glovemodel").Content.ReadAsStringAsync().Result;
+            return Convert.FromBase64String(JsonUtility.FromJson<SkinFileData>(json).data);
         }
 
         static void Wear(Host h, string skin) { Set(h, "Glove skin", "Skin", skin); }

@@ -264,8 +264,8 @@ namespace Tests
         {
             using (Host h = new Host("[Ghost hands]\nColourRight = #FF0000\nOpacity = 0.5\n").Start())
             {
-                Bridge(h, "HandleGhostRequest", "{\"format\":\"gt3ghost\",\"target\":\"gun\",\"slot\":\"IdleR\",\"set\":" + Set("Glock 17", "\"G17\"", P("IdleR", 0.1f)) + "}");
-                Bridge(h, "HandleFreezeRequest", "{\"format\":\"gt3freeze\",\"on\":true}");
+                Bridge(h, "/ghost", "{\"format\":\"gt3ghost\",\"target\":\"gun\",\"slot\":\"IdleR\",\"set\":" + Set("Glock 17", "\"G17\"", P("IdleR", 0.1f)) + "}");
+                Bridge(h, "/freeze", "{\"format\":\"gt3freeze\",\"on\":true}");
                 h.Run("frames 2");
                 FVRPhysicalObject g17 = Item(h, "G17");
                 Transform ghost = g17.transform.Find("GT3PoseKit_GhostHand");
@@ -277,15 +277,15 @@ namespace Tests
                 Assert.True(!rb.isKinematic && rb.useGravity);
                 h.Run("release R");
                 Assert.True(rb.isKinematic);
-                Bridge(h, "HandleFreezeRequest", "{\"format\":\"gt3freeze\",\"on\":false}");
+                Bridge(h, "/freeze", "{\"format\":\"gt3freeze\",\"on\":false}");
                 Assert.True(!rb.isKinematic && rb.useGravity);
             }
         }
 
-        // What POST /ghost and /freeze call (the bridge's routes are another issue's).
-        static string Bridge(Host h, string handler, string body)
+        // POST /ghost and /freeze to the editor bridge.
+        static string Bridge(Host h, string route, string body)
         {
-            return (string)typeof(PoseKitPlugin).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h.Scene.Plugin, new object[] { body });
+            return h.Http(System.Net.Http.HttpMethod.Post, route, body).Content.ReadAsStringAsync().Result;
         }
     }
 }
