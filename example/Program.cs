@@ -1,8 +1,10 @@
 // The start: loads the plug-in into the scene (see Scene.cs), then runs frames at 90 fps and reads typed commands.
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using FistVR;
 using Sodalite.Api;
@@ -13,13 +15,17 @@ namespace Example
 {
     public static class Program
     {
-        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | click <button label> | frames N | quit";
+        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | input L|R <field> <value> ... | move L|R x y z"
+            + " | seat L|R | click <button label> | frames N | quit";
 
         public static int Main(string[] args)
         {
             string game = Path.Combine(Directory.GetCurrentDirectory(), "game");
             for (int i = 0; i + 1 < args.Length; i++)
                 if (args[i] == "--game") game = Path.GetFullPath(args[i + 1]);
+            // With --mods, the other mods (SupplyRaid, 6FingerReload, Kickback) are installed: the loader has them loaded
+            // before the plug-in starts.
+            if (args.Contains("--mods")) Assembly.Load("OtherMods");
             Scene scene = Scene.Start(game);
             Console.WriteLine("Game folder: " + game);
             Console.WriteLine(Help);
@@ -77,6 +83,37 @@ namespace Example
                 case "release":
                     FVRViveHand h = scene.Hand(w[1] == "L");
                     if (h.CurrentInteractable != null) h.CurrentInteractable.EndInteraction(h);
+                    Frames.Run(1);
+                    break;
+                case "input":
+                    // The controller's state as the VR runtime reports it: HandInput fields by name, e.g. GripPressed 1.
+                    FVRViveHand ih = scene.Hand(w[1] == "L");
+                    object input = ih.Input;
+                    for (int i = 2; i + 1 < w.Length; i += 2)
+                    {
+                        FieldInfo f = typeof(HandInput).GetField(w[i], BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                        if (f == null) throw new Exception("no input '" + w[i] + "'");
+                        f.SetValue(input, f.FieldType == typeof(bool) ? (object)(w[i + 1] != "0") : float.Parse(w[i + 1], CultureInfo.InvariantCulture));
+                    }
+                    ih.Input = (HandInput)input;
+                    Frames.Run(1);
+                    break;
+                case "move":
+                    scene.Hand(w[1] == "L").transform.position = new Vector3(float.Parse(w[2], CultureInfo.InvariantCulture),
+                        float.Parse(w[3], CultureInfo.InvariantCulture), float.Parse(w[4], CultureInfo.InvariantCulture));
+                    Frames.Run(1);
+                    break;
+                case "seat":
+                    // 6FingerReload's part: the magazine in that hand rides the rail of the gun in the other hand for a
+                    // frame, then seats.
+                    FVRViveHand sh = scene.Hand(w[1] == "L");
+                    FVRFireArmMagazine mag = (FVRFireArmMagazine)sh.CurrentInteractable;
+                    mag.IsNonPhysForLoad = true;
+                    NGA.SixFingerReload.acceptedRailedMag = mag;
+                    Frames.Run(1);
+                    mag.IsNonPhysForLoad = false;
+                    NGA.SixFingerReload.acceptedRailedMag = null;
+                    mag.Load((FVRFireArm)sh.OtherHand.CurrentInteractable);
                     Frames.Run(1);
                     break;
                 case "click":

@@ -249,10 +249,16 @@ namespace Example
             }
             idlePose.Fingers = targets;
 
+            // The physics hand, shown instead while the hand closes round an item without a pose.
+            GameObject phys = new GameObject("HandPhys");
+            phys.transform.SetParent(root.transform, false);
+            phys.SetActive(false);
+
             HandsPoseSystem sys = root.AddComponent<HandsPoseSystem>();
             sys.isLeft = left;
             sys.hand = hand;
             sys.HandAnim = anim;
+            sys.HandPhys = phys;
             sys.Fingers = fingers.ToArray();
             sys.idlePose = idlePose;
             root.AddComponent<JerryHand.HandsPalm>();

@@ -40,6 +40,27 @@ namespace GT3PoseKit
         private static readonly FieldInfo UsesRot   = AccessTools.Field(typeof(HandsPalm), "usesrot");
         private static readonly FieldInfo PosSpeed  = AccessTools.Field(typeof(HandsPalm), "posspeedstore");
         private static readonly FieldInfo RotSpeed  = AccessTools.Field(typeof(HandsPalm), "rotspeedstore");
+
+        /// <summary>
+        /// Runs before the free grab moves the object in the hand: an object with a pose file is
+        /// left to the game, which snaps it to its grip so the pose lines up.
+        /// </summary>
+        static void Prefix(HandsPalm __instance)
+        {
+            if (Plugin == null || !Plugin.SnapPosedGrabs) return;
+            try
+            {
+                FVRInteractiveObject held = ObjStore.GetValue(__instance) as FVRInteractiveObject;
+                if ((bool)GoAhead.GetValue(__instance) && held != null && Plugin.HasPoseFile(held)) GoAhead.SetValue(__instance, false);
+            }
+            catch (Exception ex)
+            {
+                // Warned once; after that the free grab simply goes on for posed items too.
+                if (_warned) return;
+                _warned = true;
+                Plugin.WarnSnap(ex.Message);
+            }
+        }
     }
 
     //

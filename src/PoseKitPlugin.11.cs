@@ -140,6 +140,7 @@ namespace GT3PoseKit
         {
             public Xf[] shown;
             public string gesture;
+            public float blend;
         }
 
         [Serializable]

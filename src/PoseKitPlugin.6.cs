@@ -79,6 +79,7 @@ namespace GT3PoseKit
 
             // HashSet.Add is true only the first time, so each warning key is logged once.
             try { UpdateGhost(); } catch (Exception e) { if (_ghostWarned.Add("update")) Logger.LogWarning("Ghost hands: " + e.Message); }
+            try { UpdateHands(); } catch (Exception e) { if (_ghostWarned.Add("hands")) Logger.LogWarning("Empty hand and support grip: " + e.Message); }
 
             // Everything above runs even with no pose sets loaded; only injection and magazine
             // context need them.

@@ -54,6 +54,14 @@ namespace JerryGloves
         private HandPoseItem lockedHpi;
         private float releaseTimer;
         private FVRInteractiveObject lockedIo;
+        private bool lockedOnForegrip;
+
+        // Gloves spawned without a hand take the player's; before the player is there, that throws.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Start()
+        {
+            if (hand == null) hand = GM.CurrentMovementManager.Hands[isLeft ? 0 : 1];
+        }
 
         private void Update()
         {
@@ -66,13 +74,19 @@ namespace JerryGloves
             FVRInteractiveObject io = hand.CurrentInteractable;
             if (io == null)
             {
-                // Just let go: the item's pose stays a moment before the idle pose returns.
+                // Just let go: the locked item's pose stays a moment before the idle pose returns.
                 if (lockedIo != null)
                 {
                     lockedIo = null;
                     releaseTimer = ReleaseTime;
                 }
-                if (lockedHpi != null && (releaseTimer -= Time.deltaTime) > 0f) return;
+                if (lockedHpi != null && (releaseTimer -= Time.deltaTime) > 0f)
+                {
+                    HandPose rest = lockedOnForegrip ? (isLeft ? lockedHpi.ForeL : lockedHpi.ForeR) : (isLeft ? lockedHpi.IdleL : lockedHpi.IdleR);
+                    Show(true, true);
+                    if (rest != null) Copy(rest.Fingers, null, 0f);
+                    return;
+                }
                 lockedHpi = null;
                 releaseTimer = 0f;
                 Show(true, false);
@@ -94,6 +108,7 @@ namespace JerryGloves
             HandPoseItem h = lockedHpi;
             FVRPhysicalObject phys = io as FVRPhysicalObject;
             bool fore = io is FVRAlternateGrip || (phys != null && phys.IsAltHeld);
+            lockedOnForegrip = fore;
             HandPose pose = fore ? (isLeft ? h.ForeL : h.ForeR) : null;
             HandPose start = isLeft ? h.FireStartL : h.FireStartR;
             HandPose end = isLeft ? h.FireEndL : h.FireEndR;
