@@ -461,8 +461,8 @@ namespace GT3PoseKit
             {
                 if (hpi == null) continue;
                 // Only injected or support items are destroyed; the game's own hand pose items
-                // stay.
-                if (hpi.gameObject.name == InjectedName || hpi.gameObject.name == SupportName) Destroy(hpi.gameObject);
+                // stay. At once, so a gun still in the hand is injected afresh on the next Update.
+                if (hpi.gameObject.name == InjectedName || hpi.gameObject.name == SupportName) DestroyImmediate(hpi.gameObject);
             }
             _supportOn.Clear();
             _injected.Clear();

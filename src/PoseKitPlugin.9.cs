@@ -380,12 +380,12 @@ namespace GT3PoseKit
             FVRPhysicalObject held = null;
             if (mm != null && mm.Hands != null)
             {
-                // The first pass skips the clicking hand and the second takes any hand. The held
-                // == null check keeps the first object found.
+                // The first pass skips the clicking hand and the second takes any hand. The check
+                // keeps the first object found, but a magazine gives way to the next hand's gun.
                 foreach (FVRViveHand hand in mm.Hands)
-                    if (hand != null && hand != clicking && held == null) held = RootObject(hand.CurrentInteractable);
+                    if (hand != null && hand != clicking && (held == null || held is FVRFireArmMagazine)) held = RootObject(hand.CurrentInteractable);
                 foreach (FVRViveHand hand in mm.Hands)
-                    if (hand != null && held == null) held = RootObject(hand.CurrentInteractable);
+                    if (hand != null && (held == null || held is FVRFireArmMagazine)) held = RootObject(hand.CurrentInteractable);
             }
             // A loose magazine is not a gun, because magazines are edited through the "mag"
             // target.

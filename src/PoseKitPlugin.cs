@@ -623,17 +623,19 @@ namespace GT3PoseKit
             // Degrees for Step and the turns, millimetres for Move; index 1 is the starting "Step 5".
             VrSteps = new[] { 1f, 5f, 15f };
             // Rows: fingers base/mid/tip, thumb base/mid/tip, index (null: as the fingers), extra thumb spread.
+            // The thumb closes over the curled fingers mostly by its spread (toward the little finger), with small curls;
+            // a negative spread stands it up on the index's side.
             VrPresets = new Dictionary<string, float[][]>
             {
                 { "Open", new[] { new[] { 0f, 0f, 0f }, new[] { 0f, 0f, 0f }, null, new[] { 0f } } },
                 { "Relaxed", new[] { new[] { 20f, 25f, 15f }, new[] { 10f, 10f, 5f }, null, new[] { 5f } } },
-                { "Grip", new[] { new[] { 55f, 65f, 40f }, new[] { 25f, 30f, 20f }, null, new[] { 20f } } },
-                { "Fist", new[] { new[] { 85f, 100f, 70f }, new[] { 40f, 45f, 40f }, null, new[] { 30f } } },
-                { "Point", new[] { new[] { 85f, 100f, 70f }, new[] { 40f, 45f, 40f }, new[] { 0f, 0f, 0f }, new[] { 30f } } },
-                { "Trigger", new[] { new[] { 70f, 80f, 50f }, new[] { 20f, 20f, 15f }, new[] { 35f, 45f, 25f }, new[] { 10f } } },
+                { "Grip", new[] { new[] { 55f, 65f, 40f }, new[] { 15f, 20f, 15f }, null, new[] { 45f } } },
+                { "Fist", new[] { new[] { 85f, 100f, 70f }, new[] { 5f, 15f, 10f }, null, new[] { 60f } } },
+                { "Point", new[] { new[] { 85f, 100f, 70f }, new[] { 5f, 15f, 10f }, new[] { 0f, 0f, 0f }, new[] { 60f } } },
+                { "Trigger", new[] { new[] { 70f, 80f, 50f }, new[] { 10f, 15f, 10f }, new[] { 35f, 45f, 25f }, new[] { 25f } } },
                 // The gestures' own shapes: a fist with the thumb out, and a fist with the index and thumb out.
-                { "ThumbsUp", new[] { new[] { 85f, 100f, 70f }, new[] { 0f, 0f, 0f }, null, new[] { -10f } } },
-                { "FingerGun", new[] { new[] { 85f, 100f, 70f }, new[] { 0f, 0f, 0f }, new[] { 0f, 0f, 0f }, new[] { 0f } } }
+                { "ThumbsUp", new[] { new[] { 85f, 100f, 70f }, new[] { 0f, 0f, 0f }, null, new[] { -60f } } },
+                { "FingerGun", new[] { new[] { 85f, 100f, 70f }, new[] { 0f, 0f, 0f }, new[] { 0f, 0f, 0f }, new[] { -45f } } }
             };
             ColNav = Hex(0x3A4A5C);
             ColPose = Hex(0x2E7D4F);
