@@ -16,7 +16,7 @@ namespace Example
     public static class Program
     {
         const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | input L|R <field> <value> ... | move L|R x y z"
-            + " | seat L|R | click <button label> | frames N | tnh start|end | loot | h3mp host|leave | quit";
+            + " | seat L|R | eject L|R | slide L|R | palm L|R | click <button label> | frames N | tnh start|end | loot | h3mp host|leave | quit";
 
         public static int Main(string[] args)
         {
@@ -114,6 +114,23 @@ namespace Example
                     mag.IsNonPhysForLoad = false;
                     NGA.SixFingerReload.acceptedRailedMag = null;
                     mag.Load((FVRFireArm)sh.OtherHand.CurrentInteractable);
+                    Frames.Run(1);
+                    break;
+                case "eject":
+                    // The gun in that hand drops its magazine, as its release button does.
+                    ((FVRFireArm)scene.Hand(w[1] == "L").CurrentInteractable).EjectMag();
+                    Frames.Run(1);
+                    break;
+                case "slide":
+                    // The handgun's slide is locked back, then the player presses the slide release.
+                    Handgun hg = (Handgun)scene.Hand(w[1] == "L").CurrentInteractable;
+                    hg.IsSlideLockUp = true;
+                    hg.SlideReleasePressed = true;
+                    Frames.Run(1);
+                    break;
+                case "palm":
+                    // A second magazine is palmed beside the one in that hand.
+                    ((FVRFireArmMagazine)scene.Spawn(Scene.MagazineId)).SetMagParent((FVRFireArmMagazine)scene.Hand(w[1] == "L").CurrentInteractable);
                     Frames.Run(1);
                     break;
                 case "click":
