@@ -601,12 +601,13 @@ namespace GT3PoseKit
         static PoseKitPlugin()
         {
             GesturePreset = new Dictionary<string, string> { { "ThumbsUp", "ThumbsUp" }, { "Grip", "Grip" }, { "FingerGun", "FingerGun" }, { "Point", "Point" } };
-            // Texture slots are tried in order: the Standard names first, then the Alloy ones the glove uses.
-            BaseProps = new[] { "_MainTex", "_BaseMap" };
+            // Texture slots are tried in order and the first the material has takes the texture: the packed map is
+            // Alloy's _SpecTex on the glove's own shader, the Standard shader's metallic map elsewhere.
+            BaseProps = new[] { "_MainTex" };
             PackedProps = new[] { "_SpecTex", "_MetallicGlossMap" };
-            NormalProps = new[] { "_BumpMap", "_NormalMap" };
-            EmissionProps = new[] { "_EmissionMap", "_Illum" };
-            ReportProps = new[] { "_Color", "_MainTex", "_BaseMap", "_SpecTex", "_MetallicGlossMap", "_Metal", "_Metallic", "_Specularity",
+            NormalProps = new[] { "_BumpMap" };
+            EmissionProps = new[] { "_EmissionMap" };
+            ReportProps = new[] { "_Color", "_MainTex", "_SpecTex", "_MetallicGlossMap", "_Metal", "_Metallic", "_Specularity",
                 "_Roughness", "_Glossiness", "_Occlusion", "_BumpMap", "_BumpScale", "_EmissionMap", "_EmissionColor", "_Cutoff" };
             EventKinds = new[] { "MagRelease", "SlideRelease" };
             _slideReleased = new List<FVRFireArm>();

@@ -80,7 +80,6 @@ namespace Tests
             }
         }
 
-        // Needs BuildGeo (item geometry) to have landed.
         [Fact]
         public void ModelComesFromTheSpawnedItemElseItsPrefab()
         {
@@ -108,7 +107,6 @@ namespace Tests
             }
         }
 
-        // Needs BuildGeo (item geometry) to have landed.
         [Fact]
         public void CaptureOfTheGunInTheRightHand()
         {

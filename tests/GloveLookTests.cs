@@ -231,7 +231,6 @@ namespace Tests
             }
         }
 
-        // Needs the editor bridge's HandleRequest (issue 4): on its own branch the placeholder answers 500.
         [Fact]
         public void GloveModelRouteAndModelUpload()
         {

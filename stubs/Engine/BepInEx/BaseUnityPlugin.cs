@@ -26,11 +26,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; private set; }
-
         public BepInProcess(string processName)
         {
-            ProcessName = processName;
         }
     }
 
@@ -59,7 +56,7 @@ namespace BepInEx
             if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute");
             Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for BepInEx's configuration: Bind reads and writes a real <GUID>.cfg in BepInEx's plain
-// text format ([Section], "## description", "# Setting type"/"# Default value" lines, "Key = value").
+// Stand-in for BepInEx's configuration: Bind reads and writes a real <GUID>.cfg in plain text ([Section], each
+// setting's description as "## " lines, then "Key = value").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,16 +12,14 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly string _path;
-        readonly BepInPlugin _owner;
         readonly object _gate = new object();
         readonly Dictionary<string, ConfigEntryBase> _entries = new Dictionary<string, ConfigEntryBase>();
         // Values read from the file that nothing has bound yet, as text; kept so saving does not lose them.
         readonly Dictionary<string, string> _unbound = new Dictionary<string, string>();
 
-        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath)
         {
             _path = configPath;
-            _owner = ownerMetadata;
             if (!File.Exists(_path)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(_path))
@@ -78,11 +76,6 @@ namespace BepInEx.Configuration
             lock (_gate)
             {
                 StringBuilder sb = new StringBuilder();
-                if (_owner != null)
-                {
-                    sb.AppendLine("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version);
-                    sb.AppendLine("## Plugin GUID: " + _owner.GUID).AppendLine();
-                }
                 IEnumerable<string> ids = _entries.Keys.Concat(_unbound.Keys);
                 foreach (IGrouping<string, string> group in ids.OrderBy(i => i, StringComparer.Ordinal).GroupBy(i => i.Substring(0, i.IndexOf('\n'))))
                 {
@@ -118,23 +111,16 @@ namespace BepInEx.Configuration
         }
 
         internal abstract object Boxed { get; }
-        internal abstract object Default { get; }
 
         internal void Write(StringBuilder sb)
         {
-            Type t = Default != null ? Default.GetType() : typeof(string);
             if (Info != null && !string.IsNullOrEmpty(Info.Text)) sb.AppendLine("## " + Info.Text.Replace("\r", "").Replace("\n", "\n## "));
-            sb.AppendLine("# Setting type: " + t.Name);
-            sb.AppendLine("# Default value: " + ConfigText.Write(Default));
-            if (Info != null && Info.AcceptableValues != null) sb.AppendLine("# " + Info.AcceptableValues.Describe());
-            else if (t.IsEnum) sb.AppendLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(t)));
             sb.AppendLine(Key + " = " + ConfigText.Write(Boxed)).AppendLine();
         }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        readonly T _default;
         T _value;
 
         public event EventHandler SettingChanged;
@@ -142,12 +128,10 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, description)
         {
-            _default = defaultValue;
             _value = Clamp(defaultValue);
         }
 
         internal override object Boxed { get { return _value; } }
-        internal override object Default { get { return _default; } }
 
         public T Value
         {
@@ -197,7 +181,6 @@ namespace BepInEx.Configuration
         }
 
         internal abstract object Clamp(object value);
-        internal abstract string Describe();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -207,7 +190,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be higher than minValue");
             _min = minValue;
             _max = maxValue;
         }
@@ -217,11 +199,6 @@ namespace BepInEx.Configuration
             T v = (T)value;
             if (v.CompareTo(_min) < 0) return _min;
             return v.CompareTo(_max) > 0 ? _max : v;
-        }
-
-        internal override string Describe()
-        {
-            return "Acceptable value range: From " + ConfigText.Write(_min) + " to " + ConfigText.Write(_max);
         }
     }
 

@@ -70,9 +70,8 @@ namespace FistVR
 
     public class ObjectTableDef : ScriptableObject
     {
-        // With ids listed, the table holds exactly those items; otherwise every item of the category.
+        // The table holds every item of its category.
         public FVRObject.ObjectCategory Category = FVRObject.ObjectCategory.Firearm;
-        public List<string> IDOverride = new List<string>();
         public List<VaultFile> VaultFiles = new List<VaultFile>();
     }
 
@@ -85,17 +84,8 @@ namespace FistVR
         public void Initialize(ObjectTableDef d)
         {
             Objs = new List<FVRObject>();
-            FVRObject o;
-            if (d.IDOverride.Count > 0)
-            {
-                foreach (string id in d.IDOverride)
-                    if (id != null && IM.OD.TryGetValue(id, out o) && o != null) Objs.Add(o);
-            }
-            else
-            {
-                foreach (FVRObject x in IM.OD.Values)
-                    if (x != null && x.Category == d.Category) Objs.Add(x);
-            }
+            foreach (FVRObject x in IM.OD.Values)
+                if (x != null && x.Category == d.Category) Objs.Add(x);
             VaultFiles = new List<VaultFile>(d.VaultFiles);
         }
     }

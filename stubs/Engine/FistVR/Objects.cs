@@ -8,12 +8,9 @@ namespace FistVR
     public class FVRInteractiveObject : MonoBehaviour
     {
         public FVRViveHand m_hand;
-        // Where the hand takes hold; null means the object's own origin.
-        public Transform PoseOverride;
 
         public bool IsHeld { get; private set; }
         public GameObject GameObject { get { return gameObject; } }
-        internal Transform GripPoint { get { return PoseOverride != null ? PoseOverride : transform; } }
 
         // The hand takes hold: a hand holds one thing and a thing is held by one hand, so both old links go first.
         public virtual void BeginInteraction(FVRViveHand hand)
@@ -48,7 +45,7 @@ namespace FistVR
 
         public override void BeginInteraction(FVRViveHand hand)
         {
-            if (QuickbeltSlot != null) SetQuickBeltSlot(null);
+            QuickbeltSlot = null;
             base.BeginInteraction(hand);
             IsAltHeld = false;
             m_altGrip = null;
@@ -68,17 +65,6 @@ namespace FistVR
             m_altGrip = null;
         }
 
-        public void SetQuickBeltSlot(FVRQuickBeltSlot slot)
-        {
-            if (QuickbeltSlot != null && QuickbeltSlot.CurObject == this) QuickbeltSlot.CurObject = null;
-            QuickbeltSlot = slot;
-            if (slot == null) return;
-            if (IsHeld) EndInteraction(m_hand);
-            slot.CurObject = this;
-            transform.position = slot.transform.position;
-            transform.rotation = slot.transform.rotation;
-        }
-
         protected virtual void FixedUpdate() { FU(); }
 
         // The per-frame physics step: a pivot-locked object goes to its lock, a held one brings its grip onto the hand.
@@ -92,7 +78,7 @@ namespace FistVR
                 return;
             }
             if (!IsHeld || m_hand == null) return;
-            Transform grip = (m_altGrip != null ? (FVRInteractiveObject)m_altGrip : this).GripPoint;
+            Transform grip = (m_altGrip != null ? (FVRInteractiveObject)m_altGrip : this).transform;
             Transform h = m_hand.transform;
             transform.rotation = h.rotation * Quaternion.Inverse(grip.rotation) * transform.rotation;
             transform.position += h.position - grip.position;
@@ -125,7 +111,6 @@ namespace FistVR
 
     public class FVRQuickBeltSlot : MonoBehaviour
     {
-        public FVRPhysicalObject CurObject;
     }
 
     // A UI button a hand points at: it shows ColorSelected while pointed at and ColorUnselected otherwise. The host

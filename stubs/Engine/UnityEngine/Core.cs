@@ -221,8 +221,6 @@ namespace UnityEngine
         private Transform _transform;
         private bool _active = true;
 
-        public int layer { get; set; }
-
         public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)

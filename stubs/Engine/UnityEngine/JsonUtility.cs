@@ -89,7 +89,7 @@ namespace UnityEngine
             else if (t == typeof(string)) w.WriteValue((string)v ?? "");
             else if (t.IsEnum) w.WriteValue(Convert.ChangeType(v, Enum.GetUnderlyingType(t), CultureInfo.InvariantCulture));
             else if (t.IsPrimitive) w.WriteValue(v);
-            // A null object is written as a fresh one, as Unity has no null serialized objects.
+            // A null object is written as a fresh one, as Unity has no null serialised objects.
             else WriteObject(w, v ?? New(t), t, depth);
         }
 
@@ -143,7 +143,7 @@ namespace UnityEngine
             return RuntimeHelpers.GetUninitializedObject(t);
         }
 
-        // The fields Unity serializes, base class first; the engine's own base classes hold none.
+        // The fields Unity serialises, base class first; the engine's own base classes hold none.
         static FieldInfo[] FieldsOf(Type type)
         {
             lock (Fields)
@@ -176,7 +176,7 @@ namespace UnityEngine
             if (t.IsArray || t.IsGenericType || t.IsAbstract || t.IsInterface || t.IsPointer || t.IsSubclassOf(typeof(Delegate))
                 || typeof(Object).IsAssignableFrom(t) || t.Assembly == typeof(object).Assembly)
                 return false;
-            // The engine's structs (vectors, quaternions, colours) count as serializable.
+            // The engine's structs (vectors, quaternions, colours) count as serialisable.
             return t.IsDefined(typeof(SerializableAttribute), false) || (t.IsValueType && t.Namespace == "UnityEngine");
         }
 

@@ -12,16 +12,16 @@ namespace UnityEngine
         // As in a game build, only some of the usual shaders are there: "Transparent/Diffuse" (the pre-5 name) is not.
         static readonly string[] Table =
         {
-            "Standard|2000|_Color=1,1,1,1 _MainTex _Cutoff=0.5 _Glossiness=0.5 _GlossMapScale=1 _Metallic=0 _MetallicGlossMap"
-                + " _BumpScale=1 _BumpMap _OcclusionStrength=1 _OcclusionMap _EmissionColor=0,0,0,1 _EmissionMap",
+            "Standard|2000|_Color=1,1,1,1 _MainTex _Cutoff=0.5 _Glossiness=0.5 _Metallic=0 _MetallicGlossMap"
+                + " _BumpScale=1 _BumpMap _EmissionColor=0,0,0,1 _EmissionMap",
             // The glove's shader: Alloy's packed map _SpecTex holds metal (R), occlusion (G), specularity (B), roughness (A).
             "Alloy/Core|2000|_Color=1,1,1,1 _MainTex _SpecTex _Metal=1 _Specularity=1 _Roughness=1 _Occlusion=1"
                 + " _BumpMap _BumpScale=1 _EmissionColor=0,0,0,1 _EmissionMap _Cutoff=0.5",
-            "Sprites/Default|3000|_MainTex _Color=1,1,1,1 PixelSnap=0",
+            "Sprites/Default|3000|_MainTex _Color=1,1,1,1",
             "UI/Default|3000|_MainTex _Color=1,1,1,1",
             "Legacy Shaders/Transparent/Diffuse|3000|_Color=1,1,1,1 _MainTex",
             "Unlit/Transparent|3000|_MainTex",
-            "Particles/Alpha Blended|3000|_TintColor=0.5,0.5,0.5,0.5 _MainTex _InvFade=1"
+            "Particles/Alpha Blended|3000|_TintColor=0.5,0.5,0.5,0.5 _MainTex"
         };
 
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
