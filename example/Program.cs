@@ -73,10 +73,12 @@ namespace Example
                     break;
                 case "grab":
                     FVRViveHand hand = scene.Hand(w[1] == "L");
-                    FVRPhysicalObject item = scene.Items.FirstOrDefault(x => x != null && !x.IsHeld && x.ObjectWrapper.ItemID == w[2]);
+                    bool pump = w.Length > 3 && w[3] == "pump";
+                    // A pump is taken on the gun the other hand holds, if it is that item.
+                    FVRPhysicalObject item = scene.Items.FirstOrDefault(x => x != null && (!x.IsHeld || pump && x.m_hand == hand.OtherHand) && x.ObjectWrapper.ItemID == w[2]);
                     if (item == null) item = scene.Spawn(w[2]);
                     FVRInteractiveObject grip = item;
-                    if (w.Length > 3 && w[3] == "pump") grip = item.GetComponentInChildren<FVRAlternateGrip>(true);
+                    if (pump) grip = item.GetComponentInChildren<FVRAlternateGrip>(true);
                     grip.BeginInteraction(hand);
                     Frames.Run(1);
                     break;
@@ -137,6 +139,9 @@ namespace Example
                     ButtonWidget bw = UnityEngine.Object.FindObjectsOfType<ButtonWidget>().FirstOrDefault(x => x.ButtonText.text == rest);
                     if (bw == null || !bw.Press()) throw new Exception("no button '" + rest + "' on an open panel");
                     Frames.Run(1);
+                    // What the player reads on that panel now: its heading or status line.
+                    foreach (TextWidget tw in bw.transform.parent.parent.GetComponentsInChildren<TextWidget>())
+                        Console.WriteLine("| " + tw.Text.text);
                     break;
                 case "frames":
                     Frames.Run(int.Parse(rest));

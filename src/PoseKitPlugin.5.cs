@@ -365,7 +365,11 @@ namespace GT3PoseKit
         {
             Type global = AccessTools.TypeByName("SupplyRaid.SR_Global");
             Type cat = AccessTools.TypeByName("SupplyRaid.SR_ItemCategory");
-            if (global == null || cat == null) return;          // mod not installed
+            if (global == null || cat == null)          // mod not installed
+            {
+                Logger.LogInfo("Posed weapons only: Supply Raid not found, nothing patched");
+                return;
+            }
             MethodInfo spawnLoot = AccessTools.Method(global, "SpawnLoot");
             PosedOnlyPatches.SrGroups = AccessTools.Field(cat, "objectGroups");
             PosedOnlyPatches.SrLootTags = AccessTools.Field(cat, "lootTagsEnabled");

@@ -15,9 +15,9 @@ namespace Tests
 {
     public class PosedOnlyAndSyncTests
     {
-        static Host Posed(string option)
+        static Host Posed(string option, bool on = true)
         {
-            Host h = new Host("[Posed weapons only]\n" + option + " = true\n");
+            Host h = new Host("[Posed weapons only]\n" + option + " = " + (on ? "true" : "false") + "\n");
             h.WritePoseFile("g17.json", StartTests.G17Set.Replace("JOINTS", StartTests.Joints(0f)));
             return h.Start();
         }
@@ -29,10 +29,12 @@ namespace Tests
             return v;
         }
 
-        [Fact]
-        public void TakeAndHoldKeepsPosedGunsDuringARunAndPutsTheLoadoutBackAfter()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TakeAndHoldKeepsPosedGunsDuringARunAndPutsTheLoadoutBackAfter(bool on)
         {
-            using (Host h = Posed("TakeAndHold"))
+            using (Host h = Posed("TakeAndHold", on))
             {
                 TNH_CharacterDef ch = new TNH_CharacterDef();
                 List<FVRObject> loadout = new List<FVRObject> { IM.OD["G17"], IM.OD["M870"] };
@@ -45,6 +47,14 @@ namespace Tests
                 TNH_Manager tnh = new GameObject("TNH").AddComponent<TNH_Manager>();
                 tnh.SetCharacter(ch);
                 h.Run("frames 1");
+                if (!on)
+                {
+                    // Off, the run keeps every gun.
+                    Assert.Same(loadout, ch.Weapon_Primary.ListOverride);
+                    Assert.Contains(tnh.Tables[0].Objs, o => o.ItemID == "M870");
+                    Assert.Equal(2, tnh.Tables[0].VaultFiles.Count);
+                    return;
+                }
                 Assert.Equal(new[] { "G17" }, ch.Weapon_Primary.ListOverride.Select(o => o.ItemID));
                 // A list with no posed gun keeps what it had.
                 Assert.Equal(new[] { "M870" }, ch.Weapon_Secondary.ListOverride.Select(o => o.ItemID));
@@ -126,11 +136,15 @@ namespace Tests
                     Vector3 expected = other.rightHand.TransformPoint(hand.InverseTransformPoint(ownWrist.position));
                     Assert.True((smr.bones[0].position - expected).magnitude < 0.002f);
 
-                    // A bad packet is dropped; leaving removes the replicas.
+                    // A packet cut short is logged and dropped; leaving removes the replicas.
                     Packet bad = new Packet(index);
-                    bad.Write(new byte[] { 1 });
+                    bad.Write(new byte[] { right[12], right[13], 1 });
                     bad.WriteLength();
+                    Vector3 before = smr.bones[0].position;
                     Transport.Deliver(1, bad.ToArray());
+                    h.Run("frames 2");
+                    Assert.Equal(before, smr.bones[0].position);
+                    Assert.Contains("H3MP glove sync: bad glove packet from 1", System.IO.File.ReadAllText(System.IO.Path.Combine(h.Game, "BepInEx", "LogOutput.log")));
                     GameManager.RemovePlayer(1);
                     h.Run("frames 2");
                     Assert.Null(Named("GT3PoseKit_RemoteGlove_1R"));
