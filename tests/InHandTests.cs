@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using FistVR;
 using GT3PoseKit;
 using JerryGloves;
@@ -10,12 +9,6 @@ namespace Tests
 {
     public class InHandTests
     {
-        // The game loads every mod before play, and the plug-in looks for 6FingerReload and Kickback only once.
-        static InHandTests()
-        {
-            Assembly.Load("OtherMods");
-        }
-
         static string P(string slot, float x)
         {
             return "{\"slot\":\"" + slot + "\",\"joints\":[" + StartTests.Joints(x) + "]}";
