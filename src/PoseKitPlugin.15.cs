@@ -56,11 +56,23 @@ namespace GT3PoseKit
                 catch (Exception) { }   // LoadPoseSets has already logged a file it can't read
             }
             _repoUpdates.Clear();
+            bool recorded = false;
             foreach (RepoEntry e in listing.items ?? new RepoEntry[0])
             {
                 if (e.type != "file" || !e.name.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) continue;
                 RepoFileState seen = _repoState.files.Find(f => f.name == e.name);
                 if (seen != null && seen.sha == e.sha) continue;
+                // A file the pose folder already holds as the repository has it is neither new nor changed: it is
+                // recorded as synced, so a later change on either side is told apart as for a file Sync wrote.
+                string have = RepoTarget(new RepoUpdate { entry = e });
+                if (File.Exists(have) && BlobSha(have) == e.sha)
+                {
+                    RepoFileState s = RepoRecord(e);
+                    s.localFile = Path.GetFileName(have);
+                    s.localHash = FileHash(have);
+                    recorded = true;
+                    continue;
+                }
                 Fetched got = Fetch(e.download_url);
                 while (!got.done) yield return null;
                 PoseSet set = null;
@@ -80,6 +92,7 @@ namespace GT3PoseKit
                 }
                 _repoUpdates.Add(u);
             }
+            if (recorded) SaveRepoState();
             if (_repoUpdates.Count == 0)
             {
                 Logger.LogInfo("Pose update check: the poses from " + _repoName.Value + " are up to date.");
@@ -131,6 +144,18 @@ namespace GT3PoseKit
         {
             using (SHA1 sha = SHA1.Create())
                 return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
+        }
+
+        // The listing's sha is git's blob sha: the SHA-1 of "blob <length>\0" followed by the bytes.
+        static string BlobSha(string file)
+        {
+            byte[] data = File.ReadAllBytes(file), head = Encoding.UTF8.GetBytes("blob " + data.Length + "\0");
+            using (SHA1 sha = SHA1.Create())
+            {
+                sha.TransformBlock(head, 0, head.Length, null, 0);
+                sha.TransformFinalBlock(data, 0, data.Length);
+                return BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
+            }
         }
 
         RepoFileState RepoRecord(RepoEntry e)

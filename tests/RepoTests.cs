@@ -111,6 +111,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AFileTheFolderHoldsAsTheRepositoryHasItIsRecordedAsSyncedNotOffered()
+        {
+            using (Run r = new Run())
+            {
+                Window();
+                File.Delete(Path.Combine(r.Folder, "g17.json"));
+                File.Copy(Path.Combine(r.Folder, "m870.json"), Path.Combine(r.H.PoseDir, "m870.json"));
+                r.H.Start();
+                Assert.Null(Window());
+                Assert.Contains("the poses from GardaTec/PoseKit-Content are up to date", r.Log);
+                File.WriteAllText(Path.Combine(r.Folder, "g18.json"), Set("Glock 18", "G18"));
+                r.H.Start();
+                string text = Window();
+                Assert.Contains("1 new: Glock 18", text);
+                Assert.DoesNotContain("Remington", text);
+                r.H.Run("click Sync now");
+                Assert.Contains("\"localFile\": \"m870.json\"", r.Pose("repo-state.json"));
+                Assert.Contains("\"localFile\": \"g18.json\"", r.Pose("repo-state.json"));
+                File.WriteAllText(Path.Combine(r.Folder, "m870.json"), Set("Remington 870 v2", "M870"));
+                r.H.Start();
+                Assert.Contains("1 updated: Remington 870 v2", Window());
+            }
+        }
+
+        [Fact]
         public void NotNowOffersItAgainAndSkipWaitsUntilTheRepositoryChanges()
         {
             using (Run r = new Run())
