@@ -15,7 +15,7 @@ namespace Example
 {
     public static class Program
     {
-        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | input L|R <field> <value> ... | move L|R x y z"
+        const string Help = "commands: key F5 | wrist <label> | grab L|R <itemId> [pump] | release L|R | input L|R <field> <value> ... | move L|R x y z [pitch yaw roll]"
             + " | seat L|R | eject L|R | slide L|R | palm L|R | click <button label> | frames N | tnh start|end | loot | h3mp host|leave | quit";
 
         public static int Main(string[] args)
@@ -103,6 +103,10 @@ namespace Example
                 case "move":
                     scene.Hand(w[1] == "L").transform.position = new Vector3(float.Parse(w[2], CultureInfo.InvariantCulture),
                         float.Parse(w[3], CultureInfo.InvariantCulture), float.Parse(w[4], CultureInfo.InvariantCulture));
+                    // pitch yaw roll, when given, also turn the hand (degrees, as Unity's Euler angles).
+                    if (w.Length >= 8)
+                        scene.Hand(w[1] == "L").transform.rotation = Quaternion.Euler(float.Parse(w[5], CultureInfo.InvariantCulture),
+                            float.Parse(w[6], CultureInfo.InvariantCulture), float.Parse(w[7], CultureInfo.InvariantCulture));
                     Frames.Run(1);
                     break;
                 case "seat":

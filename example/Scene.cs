@@ -233,7 +233,8 @@ namespace Example
             {
                 Transform twist = new GameObject("twist_arm_" + t + "_" + side).transform;
                 twist.SetParent(wrist, false);
-                twist.localPosition = new Vector3(0f, 0f, -0.07f * t);
+                // As the plug-in reads a forearm: twist_arm_1 at the elbow end, twist_arm_3 nearest the wrist.
+                twist.localPosition = new Vector3(0f, 0f, -0.07f * (4 - t));
                 bones.Add(twist);
             }
             List<GameObject> fingers = new List<GameObject>();

@@ -211,6 +211,15 @@ namespace Tests
                 Wear(h, "Mine");
                 // Fixed: back from the wrist and ArmDrop's 20 degrees down; the default shoulder spot is above the hands.
                 Assert.True(twist.position.y < wrist.position.y - 0.01f);
+                // A hand turned about its forward axis: ArmRoll 1 rolls the bone nearest the wrist most, ArmRoll 0 none.
+                Transform near = wrist.Find("twist_arm_3_L"), mid = wrist.Find("twist_arm_2_L");
+                h.Run("move L -0.2 1.2 0.3 0 0 0");
+                Quaternion nearQ = near.rotation, midQ = mid.rotation;
+                h.Run("move L -0.2 1.2 0.3 0 0 60");
+                // The closer |dot| of two rotations is to 1, the less they differ.
+                Assert.True(Math.Abs(Quaternion.Dot(nearQ, near.rotation)) < Math.Abs(Quaternion.Dot(midQ, mid.rotation)) - 0.01f);
+                Set(h, "Glove model", "ArmRoll", 0f);
+                Assert.True(Math.Abs(Quaternion.Dot(nearQ, near.rotation)) > 0.9999f && Math.Abs(Quaternion.Dot(midQ, mid.rotation)) > 0.9999f);
                 Set(h, "Glove model", "ArmOrientation", PoseKitPlugin.ArmOrientation.TowardShoulder);
                 Assert.True(twist.position.y > wrist.position.y + 0.01f);
                 Set(h, "Glove model", "ArmOrientation", PoseKitPlugin.ArmOrientation.FollowHand);
