@@ -87,11 +87,11 @@ namespace GT3PoseKit
                 if (smr == null || smr.sharedMesh == null) continue;
                 var baked = new Mesh();
                 try { smr.BakeMesh(baked); }
-                catch { continue; }
+                catch { UnityEngine.Object.Destroy(baked); continue; }
 
                 var verts = baked.vertices;
                 int[] ts = baked.triangles;
-                if (verts == null || verts.Length == 0 || ts == null || ts.Length == 0) continue;
+                if (verts == null || verts.Length == 0 || ts == null || ts.Length == 0) { UnityEngine.Object.Destroy(baked); continue; }
                 // Vertices from all meshes are concatenated at three floats each, so this is the
                 // index of this mesh's first vertex.
                 int vBase = v.Count / 3;

@@ -244,8 +244,8 @@ namespace GT3PoseKit
             // C:\a\b.json: bad" becomes "failed (path hidden, see the BepInEx log)".
             var s = FullPath.Replace(msg ?? "", "(path hidden, see the BepInEx log)");
             // Backslashes are escaped first, so the ones added before quotes are not doubled.
-            // Newlines become spaces.
-            return "{\"error\":\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ") + "\"}";
+            // Newlines, carriage returns and tabs become spaces.
+            return "{\"error\":\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ").Replace("\t", " ") + "\"}";
         }
 
         private const long MaxBody = 32L * 1024 * 1024;

@@ -612,8 +612,8 @@ namespace GT3PoseKit
             _vrGun = target;
             PoseSet again = FindSet(target);
             // The set is copied through JSON, so edits do not touch the one Reload loaded. With no
-            // saved file, the current set stays as it is.
-            if(again != null) { _vrSet = JsonUtility.FromJson<PoseSet>(JsonUtility.ToJson(again)); }
+            // saved file, the unsaved set goes too.
+            _vrSet = again != null ? JsonUtility.FromJson<PoseSet>(JsonUtility.ToJson(again)) : null;
             _vrUndo.Clear();
             _vrMsg = again != null ? "Reverted to the saved file" : "No saved file: unsaved changes dropped";
         }

@@ -119,7 +119,7 @@ namespace GT3PoseKit
                     // Keep the swapped mesh skinning while off screen.
                     smr.updateWhenOffscreen = true;
                     // The built mesh has a single submesh, so keep one
-                    // material. Restored with the original mesh.
+                    // material. RestoreGloveMaterials puts the glove's own back.
                     var mats = smr.sharedMaterials;
                     if (mats != null && mats.Length > 1)
                         smr.sharedMaterials = new[] { mats[0] };
@@ -756,6 +756,7 @@ namespace GT3PoseKit
             string plugins = Path.GetFullPath(Paths.PluginPath).TrimEnd('\\', '/');
             var d = new DirectoryInfo(skinsRoot).Parent;
             while (d != null && d.Parent != null
+                   && !string.Equals(d.FullName.TrimEnd('\\', '/'), plugins, StringComparison.OrdinalIgnoreCase)
                    && !string.Equals(d.Parent.FullName.TrimEnd('\\', '/'), plugins, StringComparison.OrdinalIgnoreCase))
                 d = d.Parent;
             return d == null ? "plugins" : d.Name;

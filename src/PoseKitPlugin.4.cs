@@ -415,6 +415,9 @@ namespace GT3PoseKit
                             break;
                         }
                         Logger.LogWarning("Glove skin '" + name + "': " + fn + " has no material, model or recognisable textures in it");
+                        // Unloaded, so the next bundle file does not leave this one loaded.
+                        s.bundle.Unload(true);
+                        s.bundle = null;
                         continue;
                     }
                     s.bundleMat = bm;
@@ -493,6 +496,7 @@ namespace GT3PoseKit
             };
             if (!t.LoadImage(File.ReadAllBytes(path)))
             {
+                Destroy(t);
                 throw new Exception("could not read " + Path.GetFileName(path));
             }
             if (normal)

@@ -619,13 +619,17 @@ namespace GT3PoseKit
                     return true;
                 }
                 Directory.CreateDirectory(dir);
-                // All existing files of this kind go first, whatever their extension, so a skin
-                // never holds both a .png and a .jpg for one map. For a delete request this is the
-                // whole job.
-                foreach (string f in Directory.GetFiles(dir))
-                    if (SkinMapKind(Path.GetFileName(f)) == kind) File.Delete(f);
+                // All existing files of this kind go just before the new one is written, whatever
+                // their extension, so a skin never holds both a .png and a .jpg for one map, and an
+                // upload that is refused keeps the old file. For a delete request this is the whole job.
+                Action clearKind = delegate
+                {
+                    foreach (string f in Directory.GetFiles(dir))
+                        if (SkinMapKind(Path.GetFileName(f)) == kind) File.Delete(f);
+                };
                 if (delete == "1")
                 {
+                    clearKind();
                     json = "{\"ok\":true}";
                     return true;
                 }
@@ -673,6 +677,7 @@ namespace GT3PoseKit
                         json = ModelServer.Err("That model can't be used: " + ex.Message);
                         return true;
                     }
+                    clearKind();
                     File.WriteAllBytes(Path.Combine(dir, "model.glb"), bytes);
                     json = "{\"ok\":true,\"file\":\"model.glb\"}";
                     return true;
@@ -689,6 +694,7 @@ namespace GT3PoseKit
                     return true;
                 }
                 string fileName = SkinKindFile[kind] + (png ? ".png" : ".jpg");
+                clearKind();
                 File.WriteAllBytes(Path.Combine(dir, fileName), bytes);
                 json = "{\"ok\":true,\"file\":\"" + fileName + "\"}";
                 return true;

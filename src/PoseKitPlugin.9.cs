@@ -417,7 +417,7 @@ namespace GT3PoseKit
                     match = new MatchData
                     {
                         itemIds = wrapper != null && !string.IsNullOrEmpty(wrapper.ItemID) ? new[] { wrapper.ItemID } : new string[0],
-                        objectNames = wrapper == null ? new[] { held.gameObject.name } : new string[0]
+                        objectNames = wrapper == null || string.IsNullOrEmpty(wrapper.ItemID) ? new[] { held.gameObject.name } : new string[0]
                     },
                     hasTrigger = true,
                     poses = new PoseData[0],

@@ -247,9 +247,13 @@ namespace Tests
                 HttpResponseMessage r = h.Http(HttpMethod.Get, "/glovemodel");
                 Assert.Equal(HttpStatusCode.OK, r.StatusCode);
                 Assert.True(Glb.Read(Convert.FromBase64String(JsonUtility.FromJson<SkinFileData>(r.Content.ReadAsStringAsync().Result).data)).Has("L"));
+                r = h.Http(HttpMethod.Post, "/skinfile?name=Mine&kind=model", "{\"data\":\"" + Convert.ToBase64String(Rig(h)) + "\"}");
+                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
                 r = h.Http(HttpMethod.Post, "/skinfile?name=Mine&kind=model", "{\"data\":\"aGVsbG8gd29ybGQ=\"}");
                 Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
                 Assert.Contains("That model can't be used", r.Content.ReadAsStringAsync().Result);
+                // A refused upload keeps the model the skin had.
+                Assert.True(File.Exists(Path.Combine(Skins(h), "Mine", "model.glb")));
             }
         }
 

@@ -246,8 +246,11 @@ namespace Tests
                 h.Run("frames 2");
                 Quaternion r = mag.transform.rotation;
                 Vector3 want = mag.transform.position + r * new Vector3(mag.GetMagWidth(), 0f, 0.1f);
-                Assert.True(Vector3.Distance(want, other.PivotLockPos) < 1e-4f);
                 Assert.True(Mathf.Abs(Quaternion.Dot(r * Quaternion.Euler(0f, 90f, 0f), other.PivotLockRot)) > 0.99999f);
+                Assert.True(Vector3.Distance(want, other.transform.position) < 1e-4f);
+                // More physics steps than the game sets the lock afresh: the offset is not added again.
+                other.FU();
+                other.FU();
                 Assert.True(Vector3.Distance(want, other.transform.position) < 1e-4f);
             }
         }

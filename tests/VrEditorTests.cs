@@ -34,6 +34,12 @@ namespace Tests
                 h.Run("grab R G17");
                 h.Run("key F11");
                 Assert.Contains("New pose set for Glock 17", Status());
+                // A set never saved: Revert drops it, so Save writes nothing.
+                h.Run("click Capture hands");
+                h.Run("click Revert");
+                h.Run("click Save");
+                Assert.False(File.Exists(Path.Combine(h.PoseDir, "Glock 17.json")));
+                h.Run("click Use held gun");
                 h.Run("click Capture hands");
                 Assert.Contains("Captured right > Gun / Idle R", Status());
                 string[] captured = Fingers(h);
