@@ -39,14 +39,14 @@ namespace GT3PoseKit
                 if (sys.HandPhys.activeSelf) sys.HandPhys.SetActive(false);
                 if (!sys.HandAnim.activeSelf) sys.HandAnim.SetActive(true);
                 if (sys.HP != null) sys.HP.HasPose = false;
-                GameObject[] Fingers = sys.idlePose.Fingers;
+                GameObject[] idleFingers = sys.idlePose.Fingers;
                 // Only as many fingers as both arrays have are copied.
-                int num = Mathf.Min(sys.Fingers.Length, Fingers.Length);
-                for (int i = 0; i < num; i++)
+                int count = Mathf.Min(sys.Fingers.Length, idleFingers.Length);
+                for (int i = 0; i < count; i++)
                 {
-                    if (sys.Fingers[i] == null || Fingers[i] == null) continue;
-                    sys.Fingers[i].transform.rotation = Fingers[i].transform.rotation;
-                    sys.Fingers[i].transform.position = Fingers[i].transform.position;
+                    if (sys.Fingers[i] == null || idleFingers[i] == null) continue;
+                    sys.Fingers[i].transform.rotation = idleFingers[i].transform.rotation;
+                    sys.Fingers[i].transform.position = idleFingers[i].transform.position;
                 }
                 return false;
             }

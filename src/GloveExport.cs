@@ -32,21 +32,21 @@ namespace GT3PoseKit
             }
             if (jointSets.Count == 0) { error = "GlovesTan3 hand has no joints"; return null; }
 
-            // ---- 2. find the skinned glove meshes (try known lives, then search) ----
-            var lives = new List<GameObject>();
+            // ---- 2. find the skinned glove meshes (try the known objects in order) ----
+            var candidates = new List<GameObject>();
             // An active HandPhys is tried first. An inactive one is tried only after HandAnim, and
             // Contains keeps it from being added twice.
-            if (sys.HandPhys != null && sys.HandPhys.activeInHierarchy) lives.Add(sys.HandPhys);
-            if (sys.HandAnim != null) lives.Add(sys.HandAnim);
-            if (sys.HandPhys != null && !lives.Contains(sys.HandPhys)) lives.Add(sys.HandPhys);
-            lives.Add(sys.gameObject);
+            if (sys.HandPhys != null && sys.HandPhys.activeInHierarchy) candidates.Add(sys.HandPhys);
+            if (sys.HandAnim != null) candidates.Add(sys.HandAnim);
+            if (sys.HandPhys != null && !candidates.Contains(sys.HandPhys)) candidates.Add(sys.HandPhys);
+            candidates.Add(sys.gameObject);
 
             SkinnedMeshRenderer[] smrs = null;
-            foreach (var live in lives)
+            foreach (var candidate in candidates)
             {
                 // Inactive children are included, and the first candidate with any skinned mesh
                 // supplies all of them.
-                var found = live.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                var found = candidate.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                 if (found.Length > 0) { smrs = found; break; }
             }
             if (smrs == null) { error = "No skinned glove mesh found on the GlovesTan3 hand"; return null; }
@@ -116,7 +116,7 @@ namespace GT3PoseKit
 
                 // Indices are shifted past earlier meshes' vertices; a second mesh after 500
                 // vertices starts at 500.
-                foreach (var iA in ts) tri.Add(iA + vBase);
+                foreach (var index in ts) tri.Add(index + vBase);
 
                 // skin weights: map the mesh's bones to the kit's joint array.
                 // boneWeights are read off the original sharedMesh, only when
@@ -136,12 +136,12 @@ namespace GT3PoseKit
                     var map = new int[bsrc.Length];
                     for (int i = 0; i < bsrc.Length; i++)
                         map[i] = JointFor(bsrc[i], jmap, root);
-                    foreach (var bw_ in bws)
+                    foreach (var w in bws)
                     {
-                        AddWeight(bi, bw, Map(map, bw_.boneIndex0), bw_.weight0);
-                        AddWeight(bi, bw, Map(map, bw_.boneIndex1), bw_.weight1);
-                        AddWeight(bi, bw, Map(map, bw_.boneIndex2), bw_.weight2);
-                        AddWeight(bi, bw, Map(map, bw_.boneIndex3), bw_.weight3);
+                        AddWeight(bi, bw, Map(map, w.boneIndex0), w.weight0);
+                        AddWeight(bi, bw, Map(map, w.boneIndex1), w.weight1);
+                        AddWeight(bi, bw, Map(map, w.boneIndex2), w.weight2);
+                        AddWeight(bi, bw, Map(map, w.boneIndex3), w.weight3);
                     }
                 }
                 else
@@ -180,9 +180,9 @@ namespace GT3PoseKit
             {
                 // A default Xf keeps bake indexed like joints.
                 if (joints[i] == null) { bake[i] = new Xf(); continue; }
-                var tT = joints[i].transform;
+                var joint = joints[i].transform;
                 // The rotation is relative to the root, matching the vertex space.
-                bake[i] = Xf.From(toRoot(tT.position), invRot * tT.rotation);
+                bake[i] = Xf.From(toRoot(joint.position), invRot * joint.rotation);
             }
 
             return new GloveHand
@@ -322,13 +322,13 @@ namespace GT3PoseKit
                 var old = RenderTexture.active;
                 Graphics.Blit(tex, rt);
                 RenderTexture.active = rt;
-                var out2 = new Texture2D(w, h, TextureFormat.ARGB32, false);
-                out2.ReadPixels(new Rect(0, 0, w, h), 0, 0);
-                out2.Apply();
+                var readable = new Texture2D(w, h, TextureFormat.ARGB32, false);
+                readable.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+                readable.Apply();
                 RenderTexture.active = old;
                 RenderTexture.ReleaseTemporary(rt);
-                byte[] png = out2.EncodeToPNG();
-                UnityEngine.Object.Destroy(out2);
+                byte[] png = readable.EncodeToPNG();
+                UnityEngine.Object.Destroy(readable);
                 return png != null ? Convert.ToBase64String(png) : "";
             }
             catch { return ""; }

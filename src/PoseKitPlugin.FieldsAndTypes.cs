@@ -333,13 +333,12 @@ namespace GT3PoseKit
 
             /// <summary>
             /// Active buttons are lifted 30% toward white. For colour (0.2, 0.4, 0.6) that gives
-            /// (0.44, 0.58, 0.72). The selected colour is lifted further from that by
-            /// SeatHoldReach.
+            /// (0.44, 0.58, 0.72). The selected colour is lifted a further 15% toward white.
             /// </summary>
             public void Apply(bool active)
             {
                 Color unselected = active ? Color.Lerp(colour, Color.white, 0.3f) : colour;
-                Color selected = Color.Lerp(unselected, Color.white, SeatHoldReach);
+                Color selected = Color.Lerp(unselected, Color.white, 0.15f);
                 if (pointable != null)
                 {
                     pointable.ColorUnselected = unselected;

@@ -157,7 +157,7 @@ namespace GT3PoseKit
         private void ApplyGhostColour(bool left)
         {
             if (_ghostMat == null) return;
-            if (!ColorUtilityTryParse(left ? _ghostColourL.Value : _ghostColourR.Value, out var c))
+            if (!TryParseHexColour(left ? _ghostColourL.Value : _ghostColourR.Value, out var c))
                 c = left ? new Color(0.24f, 0.76f, 0.81f) : new Color(0.94f, 0.63f, 0.32f);
             c.a = Mathf.Clamp01(_ghostOpacity.Value);
             // The same colour as last time skips the material and vertex writes.
@@ -187,13 +187,13 @@ namespace GT3PoseKit
             }
         }
 
-        private static bool ColorUtilityTryParse(string s, out Color c)
+        private static bool TryParseHexColour(string s, out Color c)
         {
             c = Color.white;
             if (string.IsNullOrEmpty(s)) return false;
             s = s.Trim().TrimStart('#');
             // Exactly six hex digits with no alpha. For example, "FF8000" gives (1, 0.502, 0).
-            if (s.Length != 6 || !int.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out int hex)) return false;
+            if (s.Length != 6 || !int.TryParse(s, NumberStyles.HexNumber, null, out int hex)) return false;
             c = new Color(((hex >> 16) & 0xff) / 255f, ((hex >> 8) & 0xff) / 255f, (hex & 0xff) / 255f, 1f);
             return true;
         }
@@ -300,7 +300,7 @@ namespace GT3PoseKit
 
         private void ApplyGhostMagColour(bool left)
         {
-            if (!ColorUtilityTryParse(left ? _ghostColourL.Value : _ghostColourR.Value, out var c))
+            if (!TryParseHexColour(left ? _ghostColourL.Value : _ghostColourR.Value, out var c))
                 c = left ? new Color(0.24f, 0.76f, 0.81f) : new Color(0.94f, 0.63f, 0.32f);
             // washed toward white, at the same opacity.
             c = Color.Lerp(c, Color.white, 0.45f);
@@ -387,14 +387,14 @@ namespace GT3PoseKit
             var f = Vector3.ProjectOnPlane(head.forward, Vector3.up);
             if (f.sqrMagnitude < 1e-6f) f = Vector3.ProjectOnPlane(-head.up, Vector3.up);
             f.Normalize();
-            var o = Vector3.Cross(Vector3.up, f);   // the player's right.
+            var right = Vector3.Cross(Vector3.up, f);   // the player's right.
             foreach (var sw in _modelSwaps.Values)
             {
                 var arm = sw.arm;
                 if (arm == null || arm.hand == null) continue;
                 float lr = arm.left ? -1f : 1f;
                 var wrist = arm.hand.position;
-                var shoulder = (-f + 0.3f * lr * o).normalized;
+                var shoulder = (-f + 0.3f * lr * right).normalized;
                 float a = _armDrop.Value * Mathf.Deg2Rad;
                 // Tilts the backward direction down by ArmDrop: 20° gives 0.94 back and 0.34 down.
                 // Negative values point it up.
@@ -402,10 +402,10 @@ namespace GT3PoseKit
                 if (_armMode.Value == ArmOrientation.TowardShoulder)
                 {
                     // Aims 6 cm below the shoulder point, from the wrist.
-                    var toShoulder = ShoulderPoint(arm.left, head.position, f, o) - 0.06f * Vector3.up - wrist;
+                    var toShoulder = ShoulderPoint(arm.left, head.position, f, right) - 0.06f * Vector3.up - wrist;
                     // A shoulder point at the wrist gives no direction, so the Fixed direction is
                     // kept.
-                    if (toShoulder.sqrMagnitude > ModelFitTolerance) dir = toShoulder.normalized;
+                    if (toShoulder.sqrMagnitude > 0.01f) dir = toShoulder.normalized;
                 }
                 // World up, flattened across the forearm, is the zero-roll reference; when the
                 // forearm is vertical, the facing direction is used instead.

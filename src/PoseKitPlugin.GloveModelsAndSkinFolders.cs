@@ -245,8 +245,7 @@ namespace GT3PoseKit
                 Glb.FitSimilarity(srcs, dsts, out s, out R, out t, out residual);
                 // The residual is in the glove's mesh units. The message shows it times 100, so
                 // 0.023 reads "2.3 cm off".
-                const float tol = 0.01f;   // 1 cm
-                if (residual > tol)
+                if (residual > ModelFitTolerance)
                 {
                     error = "'" + p.node + "''s bones are " + (residual * 100.0).ToString("0.0")
                         + " cm off the glove's. Don't move or rescale bones in edit mode;"

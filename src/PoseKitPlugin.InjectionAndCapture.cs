@@ -223,28 +223,28 @@ namespace GT3PoseKit
             // to near zero keeps 1 rather than dividing by zero.
             go.transform.localScale = new Vector3(SafeInv(s.x), SafeInv(s.y), SafeInv(s.z));
 
-            Dictionary<string, PoseData> byName = new Dictionary<string, PoseData>();
+            Dictionary<string, PoseData> bySlot = new Dictionary<string, PoseData>();
             foreach (PoseData pd in data ?? new PoseData[0])
                 if (pd != null && !string.IsNullOrEmpty(pd.slot) && pd.joints != null && pd.joints.Length > 0)
-                    byName[pd.slot] = pd;
+                    bySlot[pd.slot] = pd;
 
-            var hi = go.AddComponent<HandPoseItem>();
-            hi.IdleL = Build(go.transform, "IdleL", byName);
-            hi.IdleR = Build(go.transform, "IdleR", byName);
-            hi.ForeL = Build(go.transform, "ForeL", byName);
-            hi.ForeR = Build(go.transform, "ForeR", byName);
-            hi.FireStartL = Build(go.transform, "FireStartL", byName);
-            hi.FireStartR = Build(go.transform, "FireStartR", byName);
-            hi.FireEndL = Build(go.transform, "FireEndL", byName);
-            hi.FireEndR = Build(go.transform, "FireEndR", byName);
-            // The index lookup cannot throw: IdleL is only non-null when byName holds an "IdleL"
+            var hpi = go.AddComponent<HandPoseItem>();
+            hpi.IdleL = Build(go.transform, "IdleL", bySlot);
+            hpi.IdleR = Build(go.transform, "IdleR", bySlot);
+            hpi.ForeL = Build(go.transform, "ForeL", bySlot);
+            hpi.ForeR = Build(go.transform, "ForeR", bySlot);
+            hpi.FireStartL = Build(go.transform, "FireStartL", bySlot);
+            hpi.FireStartR = Build(go.transform, "FireStartR", bySlot);
+            hpi.FireEndL = Build(go.transform, "FireEndL", bySlot);
+            hpi.FireEndR = Build(go.transform, "FireEndR", bySlot);
+            // The index lookup cannot throw: IdleL is only non-null when bySlot holds an "IdleL"
             // entry. The current pose starts as a separate copy of the Idle pose.
-            hi.CurPoseL = hi.IdleL != null ? Build(go.transform, "CurPoseL", byName["IdleL"]) : null;
-            hi.CurPoseR = hi.IdleR != null ? Build(go.transform, "CurPoseR", byName["IdleR"]) : null;
+            hpi.CurPoseL = hpi.IdleL != null ? Build(go.transform, "CurPoseL", bySlot["IdleL"]) : null;
+            hpi.CurPoseR = hpi.IdleR != null ? Build(go.transform, "CurPoseR", bySlot["IdleR"]) : null;
             // The trigger is only enabled when at least one side has both a FireStart and a
             // FireEnd pose. A requested trigger with incomplete fire poses stays off.
-            hi.hasTrigger = hasTrigger && ((hi.FireStartL != null && hi.FireEndL != null)
-                                        || (hi.FireStartR != null && hi.FireEndR != null));
+            hpi.hasTrigger = hasTrigger && ((hpi.FireStartL != null && hpi.FireEndL != null)
+                                        || (hpi.FireStartR != null && hpi.FireEndR != null));
 
             // the recorded grab point becomes HandPoseItem.grabpos
             if (grabPos != null)
@@ -253,12 +253,12 @@ namespace GT3PoseKit
                 gp.transform.SetParent(go.transform, false);
                 gp.transform.localPosition = grabPos.Pos;
                 gp.transform.localRotation = grabPos.Rot;
-                hi.grabpos = gp;
+                hpi.grabpos = gp;
             }
 
             // activate last
             go.SetActive(true);
-            return hi;
+            return hpi;
         }
 
         private static HandPose Build(Transform parent, string slot, Dictionary<string, PoseData> poses)

@@ -132,15 +132,15 @@ namespace GT3PoseKit
                 bool held = gun.IsHeld && gun.m_hand != null;
                 // The event side comes from which hand holds the gun: Hands[0] selects the "L"
                 // slots, any other hand the "R" slots.
-                bool box = held && gun.m_hand == move.Hands[0];
+                bool left = held && gun.m_hand == move.Hands[0];
                 FistVR.FVRFireArmMagazine mag = gun.Magazine;
                 // A release needs a magazine last frame, none now, the gun in a hand, and the old
                 // magazine not held. A magazine pulled out by hand therefore plays no release
                 // pose. w.last must be updated every frame, right after this check, or the same
                 // removal would fire again.
-                if (w.last != null && mag == null && held && !w.last.IsHeld) StartEvent(e, w, "MagRelease", box);
+                if (w.last != null && mag == null && held && !w.last.IsHeld) StartEvent(e, w, "MagRelease", left);
                 w.last = mag;
-                if (held && _slideReleased.Contains(gun)) StartEvent(e, w, "SlideRelease", box);
+                if (held && _slideReleased.Contains(gun)) StartEvent(e, w, "SlideRelease", left);
                 // Editor link: while the VR editor shows an event slot of this gun, that event
                 // pose is held at full weight on its side.
                 int want = 0;
@@ -166,9 +166,9 @@ namespace GT3PoseKit
                     // Event weight over time t in seconds: 0 to 1 over the first 0.08 s, held at 1
                     // until 0.3 s, then falling back using MagHold and MagBlendOut, and 0 from tot
                     // (0.48 s) on. For example, t = 0.04 gives raw 0.5 before SmoothStep.
-                    float raw = t < 0.08f ? t / 0.08f
-                              : t < 0.3f ? 1f
-                              : t < tot ? 1f - (t - 0.08f - MagHold) / MagBlendOut
+                    float raw = t < MagBlendIn ? t / MagBlendIn
+                              : t < MagBlendIn + MagHold ? 1f
+                              : t < tot ? 1f - (t - MagBlendIn - MagHold) / MagBlendOut
                               : 0f;
                     ApplyEventBlend(e, w.kind, w.left, Mathf.SmoothStep(0f, 1f, raw));
                     // start = -1 marks "no event running". The final frame has already applied
@@ -430,18 +430,18 @@ namespace GT3PoseKit
         {
             if (list == null || list.Count == 0) return null;
             List<FistVR.FVRObject> kept = new List<FistVR.FVRObject>(list.Count);
-            bool removed = false, sawGun = false;
+            bool removed = false, sawPosedGun = false;
             foreach (FistVR.FVRObject o in list)
             {
                 // Non-guns always pass through.
                 if (!IsGun(o)) kept.Add(o);
-                else if (IsPosedGun(o)) { kept.Add(o); sawGun = true; }
+                else if (IsPosedGun(o)) { kept.Add(o); sawPosedGun = true; }
                 else removed = true;
             }
             // null means "leave the list as it is". Example: [posed gun, unposed gun, ammo]
             // becomes [posed gun, ammo], while [unposed gun, ammo] returns null so the pool keeps
             // its guns.
-            return (removed && sawGun) ? kept : null;
+            return (removed && sawPosedGun) ? kept : null;
         }
 
         // Object-group state: 2 = has a posed gun, 0 = only unposed guns, 1 = no guns.

@@ -667,7 +667,7 @@ namespace GT3PoseKit
                 string magId = MagItemId(mag);
                 PoseData[] poses = MagPoses(set.magazine, magId);
                 if (!HasPoses(poses)) return;
-                Track(InjectHpi(parent, poses, false, null), parent, set, "mag", false, null);
+                Track(InjectHpi(parent, poses, false, null), parent, set, "mag");
                 // The magazine ID goes on the entry Track just added; ApplyLive later passes it to
                 // MagPoses.
                 _injected[_injected.Count - 1].magId = magId;

@@ -63,14 +63,14 @@ namespace GT3PoseKit
             }
             _repoPanel = panel.GetOrCreatePanel();
             _repoPanel.SetActive(true);
-            Transform head = FistVR.GM.CurrentPlayerBody.Head;
+            Transform head = GM.CurrentPlayerBody.Head;
             Vector3 fwd = head.forward;
             // The forward is flattened to horizontal so the panel stands upright. Looking almost
             // straight up or down falls back to world forward.
             fwd.y = 0f;
             if (fwd.sqrMagnitude < 1e-4f) fwd = Vector3.forward;
             fwd.Normalize();
-            _repoPanel.transform.position = head.position + fwd * 0.7f - Vector3.up * RetainBlendTime;
+            _repoPanel.transform.position = head.position + fwd * 0.7f - Vector3.up * 0.1f;
             _repoPanel.transform.rotation = Quaternion.LookRotation(fwd, Vector3.up);
             bool anyConflict = _repoUpdates.Exists(delegate(RepoUpdate u) { return u.conflict; });
             SetRepoPanel(RepoSummary(), null);
@@ -222,7 +222,7 @@ namespace GT3PoseKit
         // magazine is held, and keeps a hand on a magazine that has just seated.
         void UpdateRetention()
         {
-            FistVR.FVRMovementManager mm = FistVR.GM.CurrentMovementManager;
+            FVRMovementManager mm = GM.CurrentMovementManager;
             if (mm == null || mm.Hands == null || mm.Hands.Length < 2) return;
             UpdateSeatHolds(mm.Hands);
             foreach (Injected e in _injected)
@@ -248,18 +248,18 @@ namespace GT3PoseKit
                 // Hands[0] is treated as the left hand. A right hand, or no hand at all, counts as
                 // right.
                 bool left = held && mag.m_hand == mm.Hands[0];
-                string hstr = left ? "L" : "R";
+                string side = left ? "L" : "R";
 
                 bool forEditor = held && _vrPanel != null && _vrPanel.activeInHierarchy
-                    && _vrTarget == "mag" && _vrSlot == "Retain" + hstr && _vrSet != null && SetKey(_vrSet) == SetKey(e.set);
+                    && _vrTarget == "mag" && _vrSlot == "Retain" + side && _vrSet != null && SetKey(_vrSet) == SetKey(e.set);
                 // Palming only happens when a Retain pose exists for this side, and either the
                 // editor is showing it or the magazine is joined to another one.
                 bool wantPalm = held && (forEditor || HasPalmedPartner(mag))
-                    && FindPose(MagPoses(e.set.magazine, e.magId), "Retain" + hstr) != null;
+                    && FindPose(MagPoses(e.set.magazine, e.magId), "Retain" + side) != null;
 
                 // The pose editor is showing this magazine's Insert pose.
                 bool forEditorInsert = held && _vrPanel != null && _vrPanel.activeInHierarchy
-                    && _vrTarget == "mag" && _vrSlot == "Insert" + hstr && _vrSet != null && SetKey(_vrSet) == SetKey(e.set);
+                    && _vrTarget == "mag" && _vrSlot == "Insert" + side && _vrSet != null && SetKey(_vrSet) == SetKey(e.set);
 
                 bool railed = IsRailed(mag);
                 float guided = held ? GuidedWeight(mag) : 0f;
@@ -274,7 +274,7 @@ namespace GT3PoseKit
                 w.wasRailed = (railed || guided > 0.5f) && held;
                 bool holding = SeatHolding(e, w.left);
                 float targetInsert = 0f;
-                if (held && FindPose(MagPoses(e.set.magazine, e.magId), "Insert" + hstr) != null)
+                if (held && FindPose(MagPoses(e.set.magazine, e.magId), "Insert" + side) != null)
                     targetInsert = forEditorInsert ? 1f : (forEditor ? 0f : (railed ? 1f : guided));
                 if (holding)
                 {
@@ -338,7 +338,7 @@ namespace GT3PoseKit
 
         internal PalmedMag PalmedFor(FVRFireArmMagazine held)
         {
-            FistVR.FVRMovementManager mm = FistVR.GM.CurrentMovementManager;
+            FVRMovementManager mm = GM.CurrentMovementManager;
             if (held == null || held.m_hand == null || mm == null || mm.Hands == null || mm.Hands.Length < 2) return null;
             string side = held.m_hand == mm.Hands[0] ? "L" : "R";
             PoseSet set = FindMagazineSet(held);

@@ -89,16 +89,16 @@ namespace GT3PoseKit
             // would give a zero or unstable direction, so world forward is used instead.
             if (fwd.sqrMagnitude < 0.0001f) fwd = Vector3.forward;
             fwd.Normalize();
-            // The tablet sits 0.6 m ahead of the head and is lowered by SeatHoldReach.
-            _tablet.transform.position = head.position + fwd * 0.6f - Vector3.up * SeatHoldReach;
+            // The tablet sits 0.6 m ahead of the head and 0.15 m below it.
+            _tablet.transform.position = head.position + fwd * 0.6f - Vector3.up * 0.15f;
             _tablet.transform.rotation = Quaternion.LookRotation(fwd, Vector3.up);
             // Rescanning on every open picks up skin folders added since the last one.
             ScanSkins();
             _tabletNames = SkinNames();
             // Open on the page holding the worn skin, so what is in use is the first thing seen.
             int i = _tabletNames.FindIndex(n => string.Equals(n, _skinName.Value, StringComparison.OrdinalIgnoreCase));
-            // The page is the worn skin's index divided by the page size. With 8 per page, index
-            // 10 opens page 1. The player's own skin ("") is not in the list, so it opens page 0.
+            // The page is the worn skin's index divided by the page size. With 12 per page, index
+            // 14 opens page 1. The player's own skin ("") is not in the list, so it opens page 0.
             _tabletPage = i < 0 ? 0 : i / TabletPerPage;
             RefreshSkinTablet();
         }
@@ -130,7 +130,7 @@ namespace GT3PoseKit
                 _tabletTitle.resizeTextMaxSize = 20;
                 _tabletTitle.horizontalOverflow = HorizontalWrapMode.Overflow;
             });
-            System.Action<ButtonWidget, string, Color, System.Action> setup = (bw, label, col, act) =>
+            Action<ButtonWidget, string, Color, Action> setup = (bw, label, col, act) =>
             {
                 bw.ButtonText.text = label;
                 bw.ButtonImage.color = col;
@@ -139,7 +139,7 @@ namespace GT3PoseKit
             UiWidget.CreateAndConfigureWidget<GridLayoutWidget>(canvas.gameObject, (GridLayoutWidget grid) =>
             {
                 Place(grid.GetComponent<RectTransform>(), 1f, new Vector2(1100, gridH), Vector2.zero);
-                // Rows are the page size divided by the column count, rounded up. With 10 per page
+                // Rows are the page size divided by the column count, rounded up. With 12 per page
                 // in 4 columns that gives 3 rows.
                 grid.SetGrid(TabletColumns, (TabletPerPage + TabletColumns - 1) / TabletColumns);
                 for (int i = 0; i < TabletPerPage; i++)
@@ -236,10 +236,10 @@ namespace GT3PoseKit
             // If a hand has no palm transform, the hand's own position is used.
             Vector3 gunPalm = gun.m_hand.PalmTransform != null ? gun.m_hand.PalmTransform.position : gun.m_hand.transform.position;
             Vector3 freePalm = freeHand.PalmTransform != null ? freeHand.PalmTransform.position : freeHand.transform.position;
-            // The configured range is clamped between ModelFitTolerance and SeatHoldReach. Once
-            // the hand is already showing, it gets 25% more, so a range of 0.2 becomes 0.25 and
+            // The configured range is clamped between 0.01 and 0.15 m, the reach within which H3VR stabilises. Once
+            // the hand is already showing, it gets 25% more, so a range of 0.08 becomes 0.1 and
             // the hand does not flicker on and off at the edge.
-            float reach = Mathf.Clamp(_supportRange.Value, ModelFitTolerance, SeatHoldReach) * (alreadyShowing ? 1.25f : 1f);
+            float reach = Mathf.Clamp(_supportRange.Value, 0.01f, 0.15f) * (alreadyShowing ? 1.25f : 1f);
             return Vector3.Distance(gunPalm, freePalm) <= reach;
         }
 
@@ -311,7 +311,7 @@ namespace GT3PoseKit
                 look.y *= 0.5f;
                 // A panel at the head's position gives a zero vector, which has no rotation, so
                 // the old rotation is kept.
-                if (look.sqrMagnitude > 1e-06f) _vrPanel.transform.rotation = Quaternion.LookRotation(look.normalized, Vector3.up);
+                if (look.sqrMagnitude > 1e-6f) _vrPanel.transform.rotation = Quaternion.LookRotation(look.normalized, Vector3.up);
             }
         }
 
@@ -353,7 +353,7 @@ namespace GT3PoseKit
         }
 
         // Runs a panel button's action, showing any error on the panel instead of losing it, then refreshes.
-        private void VrClick(System.Action action)
+        private void VrClick(Action action)
         {
             try
             {

@@ -30,7 +30,7 @@ namespace GT3PoseKit
         //
         // ---- Take and Hold: the per-character override files ----
         //
-        private static readonly System.Collections.Generic.Dictionary<TNH_CharacterDef.LoadoutEntry, System.Collections.Generic.List<FVRObject>> _savedLists = new System.Collections.Generic.Dictionary<TNH_CharacterDef.LoadoutEntry, System.Collections.Generic.List<FVRObject>>();
+        private static readonly Dictionary<TNH_CharacterDef.LoadoutEntry, List<FVRObject>> _savedLists = new Dictionary<TNH_CharacterDef.LoadoutEntry, List<FVRObject>>();
 
         private static readonly FieldInfo CharField = AccessTools.Field(typeof(TNH_Manager), "C");
         private static bool _inTnh;
@@ -54,7 +54,7 @@ namespace GT3PoseKit
                 // An entry already saved is skipped, so its original is never overwritten by a
                 // filtered list.
                 if (_savedLists.ContainsKey(le)) continue;
-                System.Collections.Generic.List<FVRObject> filtered = Plugin.FilterPosed(le.ListOverride);
+                List<FVRObject> filtered = Plugin.FilterPosed(le.ListOverride);
                 if (filtered == null) continue;   // no posed gun: keep the loadout as it is
                 _savedLists[le] = le.ListOverride;
                 le.ListOverride = filtered;
@@ -84,12 +84,12 @@ namespace GT3PoseKit
                 if (Plugin == null || !Plugin.PosedOnlyTnh || __instance == null) return;
 
                 // Tables built outside a run are left alone.
-                if (!_inTnh && FistVR.GM.TNH_Manager == null) return;
+                if (!_inTnh && GM.TNH_Manager == null) return;
 
                 string defName = d != null ? d.name : "?";
 
                 // `Objs`: narrowed to the posed guns, unless none of them is posed
-                System.Collections.Generic.List<FVRObject> posed = Plugin.FilterPosed(__instance.Objs);
+                List<FVRObject> posed = Plugin.FilterPosed(__instance.Objs);
                 // Objs is replaced with a new list, not changed in place.
                 if (posed != null) __instance.Objs = posed;
                 else if (HasUnposedGun(__instance.Objs))
@@ -99,7 +99,7 @@ namespace GT3PoseKit
                 // unless that would leave none
                 if (__instance.VaultFiles != null && __instance.VaultFiles.Count > 0)
                 {
-                    System.Collections.Generic.List<VaultFile> vaults = __instance.VaultFiles.FindAll(delegate(VaultFile v)
+                    List<VaultFile> vaults = __instance.VaultFiles.FindAll(delegate(VaultFile v)
                     {
                         // A GroupState of 0 drops the loadout; any other state keeps it.
                         return Plugin.GroupState(VaultIds(v)) != 0;
@@ -116,7 +116,7 @@ namespace GT3PoseKit
             }
         }
 
-        private static bool HasUnposedGun(System.Collections.Generic.List<FVRObject> list)
+        private static bool HasUnposedGun(List<FVRObject> list)
         {
             if (list != null) foreach (FVRObject o in list)
                 if (o != null && o.Category == FVRObject.ObjectCategory.Firearm) return true;
@@ -135,10 +135,10 @@ namespace GT3PoseKit
                 if (Plugin == null || !Plugin.PosedOnlySr || table == null || itemCategory == null) return;
 
                 IList groups = SrGroups.GetValue(itemCategory) as IList;
-                System.Collections.Generic.List<FVRObject> loot = table.Loot;
+                List<FVRObject> loot = table.Loot;
                 // Without a LootTags field, the tags are treated as in use.
                 bool tagsActive = SrLootTags == null || (bool)SrLootTags.GetValue(itemCategory);
-                System.Collections.Generic.List<FVRObject> posed = Plugin.FilterPosed(loot);
+                List<FVRObject> posed = Plugin.FilterPosed(loot);
                 IList newGroups = null;
                 int groupPosedCount = groups != null ? groups.Count : 0;
 
@@ -147,7 +147,7 @@ namespace GT3PoseKit
                 {
                     // The new list has the same runtime type as the field, so SetValue accepts it.
                     newGroups = (IList)Activator.CreateInstance(groups.GetType());
-                    foreach (object g in (IEnumerable)groups)
+                    foreach (object g in groups)
                     {
                         var ids = g != null ? SrGroupIds.GetValue(g) as IEnumerable<string> : null;
                         int st = Plugin.GroupState(ids);
@@ -208,7 +208,7 @@ namespace GT3PoseKit
             if (s == null) return;
             try
             {
-                ((LootTable)s[0]).Loot = (System.Collections.Generic.List<FVRObject>)s[1];
+                ((LootTable)s[0]).Loot = (List<FVRObject>)s[1];
                 // The groups are always written back. When unchanged, this is the same object.
                 SrGroups.SetValue(s[2], s[3]);
                 if (SrLootTags != null)
@@ -221,7 +221,7 @@ namespace GT3PoseKit
         /// Lazy. A null file, a null Objects list or null entries yield nothing, which gives
         /// GroupState an empty sequence.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> VaultIds(VaultFile v)
+        private static IEnumerable<string> VaultIds(VaultFile v)
         {
             if (v == null || v.Objects == null) yield break;
             foreach (VaultObject o in v.Objects)
