@@ -605,9 +605,9 @@ namespace GT3PoseKit
                 // Hands whose player left, or whose root is gone, are collected and destroyed
                 // after the loop, because the dictionary cannot change during enumeration.
                 if (h.root == null || !GameManager.players.TryGetValue(h.player, out player) || player == null) { _toRemove.Add(kv.Key); continue; }
-                Transform host = h.left ? player.leftHand : player.rightHand;
+                Transform anchor = h.left ? player.leftHand : player.rightHand;
                 // A hand is hidden once no packet has arrived for RemoteTimeout seconds.
-                bool show = ShowEnabled && host != null && player.visible && GameManager.playersPresent.Contains(h.player)
+                bool show = ShowEnabled && anchor != null && player.visible && GameManager.playersPresent.Contains(h.player)
                     && Time.unscaledTime - h.lastUpdate < RemoteTimeout;
 
                 foreach (RemoteRenderer r in h.renderers)
@@ -624,8 +624,8 @@ namespace GT3PoseKit
                     {
                         r.curPos[i] = Vector3.Lerp(r.curPos[i], r.targetPos[i], amt);
                         r.curRot[i] = Quaternion.Slerp(r.curRot[i], r.targetRot[i], amt);
-                        r.bones[i].position = host.TransformPoint(r.curPos[i]);
-                        r.bones[i].rotation = host.rotation * r.curRot[i];
+                        r.bones[i].position = anchor.TransformPoint(r.curPos[i]);
+                        r.bones[i].rotation = anchor.rotation * r.curRot[i];
                     }
                 }
             }

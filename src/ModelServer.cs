@@ -168,8 +168,7 @@ namespace GT3PoseKit
 
                     try
                     {
-                        // The handler gets the same normalised path as `path`.
-                        _handler(m, ctx.Request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant(), query, body, out status, out json);
+                        _handler(m, path, query, body, out status, out json);
                     }
                     catch (Exception ex)
                     {

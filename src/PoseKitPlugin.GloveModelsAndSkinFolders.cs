@@ -85,8 +85,8 @@ namespace GT3PoseKit
             foreach (var sys in _systems)
             {
                 if (sys == null) continue;
-                string part = sys.isLeft ? "L" : "R";
-                if (!_skin.model.Has(part)) continue;
+                string side = sys.isLeft ? "L" : "R";
+                if (!_skin.model.Has(side)) continue;
                 // The worn gloves (HandAnim) and the thrown gloves (HandPhys).
                 foreach (var go in new[] { sys.HandAnim, sys.HandPhys })
                 {
@@ -98,7 +98,7 @@ namespace GT3PoseKit
                     // set.
                     if (smr == null || _modelSwaps.ContainsKey(smr) || _modelFailed.Contains(smr)) continue;
                     string why;
-                    var mesh = BuildModelMesh(_skin.model, part, smr, out why);
+                    var mesh = BuildModelMesh(_skin.model, side, smr, out why);
                     if (mesh == null)
                     {
                         _modelFailed.Add(smr);
@@ -167,8 +167,8 @@ namespace GT3PoseKit
             // A bind pose maps mesh space into bone space. Its inverse maps bone space back to
             // mesh space, so the inverse's translation column (m03, m13, m23) is the bone's origin
             // in mesh space.
-            var wtl = bindpose.inverse;
-            return new Vector3(wtl.m03, wtl.m13, wtl.m23);
+            var boneToMesh = bindpose.inverse;
+            return new Vector3(boneToMesh.m03, boneToMesh.m13, boneToMesh.m23);
         }
 
         // A bone name as Glb.BoneName writes it, without its prefix.
@@ -302,7 +302,7 @@ namespace GT3PoseKit
                 // Each part's triangle indices count from its own first vertex, so they are
                 // shifted by the vertices already added. With 1200 vertices before this part, its
                 // index 5 becomes 1205.
-                foreach (int t_ in p.tris) tris.Add(vbase + t_);
+                foreach (int index in p.tris) tris.Add(vbase + index);
             }
             if (verts.Count == 0) { error = "the model has no " + (side == "L" ? "left" : "right") + " hand"; return null; }
             // A renderer mesh's vertex buffer is 16-bit indexed.

@@ -180,15 +180,15 @@ namespace GT3PoseKit
 
         private Material BuildSkinMaterial(Material original)
         {
-            SkinInfo j = _skin.info;
+            SkinInfo info = _skin.info;
 
             Shader s = null;
-            if (!string.IsNullOrEmpty(j.shader))
+            if (!string.IsNullOrEmpty(info.shader))
             {
-                s = Shader.Find(j.shader);
+                s = Shader.Find(info.shader);
                 if (s == null)
                 {
-                    Logger.LogWarning("Glove skin '" + _skin.name + "': shader '" + j.shader
+                    Logger.LogWarning("Glove skin '" + _skin.name + "': shader '" + info.shader
                         + "' not found, using the glove's own (" + original.shader.name + ")");
                 }
             }
@@ -199,7 +199,7 @@ namespace GT3PoseKit
 
             // A copy keeps the original's settings when the shader is the same. A different
             // shader, or a "fresh" skin, starts from that shader's defaults instead.
-            Material m = (j.fresh || s != original.shader) ? new Material(s) : new Material(original);
+            Material m = (info.fresh || s != original.shader) ? new Material(s) : new Material(original);
             m.name = "PoseKit skin " + _skin.name;
 
             List<string> set = new List<string>();
@@ -231,17 +231,17 @@ namespace GT3PoseKit
             // tint, a missing colour or a fresh material sets _Color. For example, [1,1,1] keeps
             // the original, [1,1,1,0.5] sets alpha 0.5, and null sets white.
             if (m.HasProperty("_Color")
-                && (j.fresh || j.color == null || j.color.Length < 3
-                    || j.color[0] != 1f || j.color[1] != 1f || j.color[2] != 1f
-                    || (j.color.Length > 3 && j.color[3] != 1f)))
+                && (info.fresh || info.color == null || info.color.Length < 3
+                    || info.color[0] != 1f || info.color[1] != 1f || info.color[2] != 1f
+                    || (info.color.Length > 3 && info.color[3] != 1f)))
             {
-                m.SetColor("_Color", ToColor(j.color, Color.white));
+                m.SetColor("_Color", ToColor(info.color, Color.white));
             }
             if (_skin.normal != null)
             {
                 if (m.HasProperty("_BumpScale"))
                 {
-                    m.SetFloat("_BumpScale", j.normalScale);
+                    m.SetFloat("_BumpScale", info.normalScale);
                 }
                 m.EnableKeyword("_NORMALMAP");
             }
@@ -249,7 +249,7 @@ namespace GT3PoseKit
             {
                 if (m.HasProperty("_EmissionColor"))
                 {
-                    m.SetColor("_EmissionColor", ToColor(j.emissionColor, Color.white));
+                    m.SetColor("_EmissionColor", ToColor(info.emissionColor, Color.white));
                 }
                 m.EnableKeyword("_EMISSION");
             }
@@ -257,7 +257,7 @@ namespace GT3PoseKit
             {
                 m.EnableKeyword("_METALLICGLOSSMAP");
             }
-            foreach (SkinFloat f in j.floats ?? new SkinFloat[0])
+            foreach (SkinFloat f in info.floats ?? new SkinFloat[0])
             {
                 if (f == null || string.IsNullOrEmpty(f.name))
                 {
@@ -273,7 +273,7 @@ namespace GT3PoseKit
                     missing.Add(f.name);
                 }
             }
-            foreach (string kw in j.keywords ?? new string[0])
+            foreach (string kw in info.keywords ?? new string[0])
             {
                 if (!string.IsNullOrEmpty(kw))
                 {
@@ -314,10 +314,10 @@ namespace GT3PoseKit
                 string jsonPath = Path.Combine(dir, "skin.json");
                 if (File.Exists(jsonPath))
                 {
-                    SkinInfo j = JsonUtility.FromJson<SkinInfo>(File.ReadAllText(jsonPath));
-                    if (j != null)
+                    SkinInfo info = JsonUtility.FromJson<SkinInfo>(File.ReadAllText(jsonPath));
+                    if (info != null)
                     {
-                        s.info = j;
+                        s.info = info;
                     }
                 }
                 s.model = LoadSkinModel(name, dir);
@@ -340,9 +340,9 @@ namespace GT3PoseKit
                     Logger.LogInfo("Glove skin '" + name + "': " + fn + " contains " + all.Length + " asset(s): "
                         + string.Join(", ", all, 0, Math.Min(all.Length, 20)) + (all.Length > 20 ? ", ..." : ""));
 
-                    UnityEngine.Object[] mats = s.bundle.LoadAllAssets<Material>();
+                    Material[] mats = s.bundle.LoadAllAssets<Material>();
                     // With several Material assets, the first one returned is used.
-                    Material bm = mats != null && mats.Length > 0 ? (Material)mats[0] : null;
+                    Material bm = mats != null && mats.Length > 0 ? mats[0] : null;
                     if (bm == null)
                     {
                         // A material that came with a prefab only sits on its renderers,

@@ -29,9 +29,9 @@ namespace GT3PoseKit
             // its gesture pose, or returns null.
             if(_vrTarget == "empty")
             {
-                PoseData capped = EmptyGesturePose(_vrSlot);
-                return (capped != null && capped.joints != null && capped.joints.Length == rig.n)
-                    ? rig.ToLocal(capped) : null;
+                PoseData gesture = EmptyGesturePose(_vrSlot);
+                return (gesture != null && gesture.joints != null && gesture.joints.Length == rig.n)
+                    ? rig.ToLocal(gesture) : null;
             }
             PoseData idleCur = GetSlot("Idle" + (SideLeft ? "L" : "R"));
             if(idleCur != null && idleCur.joints != null && idleCur.joints.Length == rig.n)
@@ -64,7 +64,7 @@ namespace GT3PoseKit
             // The snapshot is taken before the change runs. If the change reports no movement, the
             // snapshot is popped again so undo never holds a no-op step.
             PushUndo();
-            if(!change.Invoke(rig, L)) { _vrUndo.RemoveAt(_vrUndo.Count - 1); return; } // nothing changed
+            if(!change(rig, L)) { _vrUndo.RemoveAt(_vrUndo.Count - 1); return; } // nothing changed
             // The edited local pose is written back under the current slot name.
             PutSlot(rig.FromLocal(_vrSlot, L));
             VrApply();
@@ -88,10 +88,10 @@ namespace GT3PoseKit
                     // A whole-finger curl is spread over the joints by their curl weight. For
                     // example, a 10 degree step with a weight of 0.5 turns that joint 5 degrees. A
                     // single selected knuckle takes the full step.
-                    float join = (axis == 0 && _vrKnuckle == 0) ? step * rig.CurlWeight(f) : step;
+                    float angle = (axis == 0 && _vrKnuckle == 0) ? step * rig.CurlWeight(f) : step;
                     // Multiplying on the right turns the joint about an axis in its own local
                     // frame.
-                    L.q[f] = L.q[f] * Quaternion.AngleAxis(join, rig.AxisOf(f, axis));
+                    L.q[f] = L.q[f] * Quaternion.AngleAxis(angle, rig.AxisOf(f, axis));
                     moved = true;
                     // Optional tip-follow: a mid bend takes the tip along
                     // at about two thirds of its angle.
@@ -103,7 +103,7 @@ namespace GT3PoseKit
                         List<int> inFinger = rig.fingers[rig.role[f]];
                         foreach(int t in inFinger)
                             if(rig.knuckle[t] == "tip")
-                                L.q[t] = L.q[t] * Quaternion.AngleAxis(join * 0.67f, rig.curlAxis[t]);
+                                L.q[t] = L.q[t] * Quaternion.AngleAxis(angle * 0.67f, rig.curlAxis[t]);
                     }
                 }
                 // Returning false makes Edit drop the undo entry, for example when a spread or
@@ -133,20 +133,19 @@ namespace GT3PoseKit
                 // The index uses its own row only when the preset gives one; otherwise it curls
                 // like the other fingers.
                 float[] d = role == 1 ? deg[1] : (role == 2 && deg[2] != null ? deg[2] : deg[0]);
-                bool thumb = role == 1;
                 foreach(int i in f)
                 {
                     string rk = rig.knuckle[i];
                     // A joint tagged as anything other than base, mid or tip keeps its plain rest
                     // rotation.
-                    int step = rk == "base" ? 0 : rk == "mid" ? 1 : rk == "tip" ? 2 : -1;
+                    int knuckle = rk == "base" ? 0 : rk == "mid" ? 1 : rk == "tip" ? 2 : -1;
                     Quaternion q = rig.restQ[i];
-                    if(step >= 0)
+                    if(knuckle >= 0)
                     {
                         // The spread goes on before the curl, so the thumb curls about its curl
                         // axis in the already spread frame.
                         if(role == 1 && rk == "base") { q = q * Quaternion.AngleAxis(deg[3][0], rig.spreadAxis[i]); }
-                        q = q * Quaternion.AngleAxis(d[step], rig.curlAxis[i]);
+                        q = q * Quaternion.AngleAxis(d[knuckle], rig.curlAxis[i]);
                     }
                     L.q[i] = q;
                 }
@@ -496,24 +495,24 @@ namespace GT3PoseKit
                 return EmptyCapture(SideLeft, _vrSlot);
             }
             string gotTarget, gotSlot, why;
-            PoseData cdat = CaptureFor(SideLeft, out gotTarget, out gotSlot, out why);
+            PoseData captured = CaptureFor(SideLeft, out gotTarget, out gotSlot, out why);
             // This is checked before the target test, so holding the wrong magazine type gives its
             // own message.
-            if(cdat != null && gotTarget == "mag" && _vrMagVar != null && !string.Equals(_lastCapMagId, _vrMagVar, StringComparison.OrdinalIgnoreCase))
+            if(captured != null && gotTarget == "mag" && _vrMagVar != null && !string.Equals(_lastCapMagId, _vrMagVar, StringComparison.OrdinalIgnoreCase))
             {
                 // Never write one magazine type's pose over another's.
                 _vrMsg = "Hold " + MagName(_vrMagVar) + " to capture its poses, or pick Magazine (all)";
                 return null;
             }
-            if(cdat == null || gotTarget != _vrTarget)
+            if(captured == null || gotTarget != _vrTarget)
             {
                 _vrMsg = "Grip the " + VrTargetLabel().ToLowerInvariant() + " with your " +
                     (SideLeft ? "left" : "right") + " hand, or press Capture hands";
                 return null;
             }
             // The capture is stored under the slot being edited, not the slot CaptureFor picked.
-            cdat.slot = _vrSlot;
-            return cdat;
+            captured.slot = _vrSlot;
+            return captured;
         }
 
         private void PushUndo()
@@ -603,11 +602,10 @@ namespace GT3PoseKit
             if(_vrGun == null) { _vrMsg = "Nothing to revert"; return; }
             // Reload re-reads every file; the unsaved empty-hand edits are
             // kept, so only the gun reverts.
-            FVRPhysicalObject target = _vrGun; EmptyHandSet savedEmpty = _empty; bool savedEv = _emptyDirty;
+            FVRPhysicalObject target = _vrGun; EmptyHandSet savedEmpty = _empty; bool savedEmptyDirty = _emptyDirty;
             // Reload replaces the empty-hand set too, so it and its flag are put back afterwards.
             Reload();
-            _empty = savedEmpty; _emptyDirty = savedEv;
-            _vrGun = null;
+            _empty = savedEmpty; _emptyDirty = savedEmptyDirty;
             _vrDirty = false;
             _vrGun = target;
             PoseSet again = FindSet(target);
@@ -718,8 +716,8 @@ namespace GT3PoseKit
             if(_vrLabels.TryGetValue("slot", out t))
             {
                 // The star marks a slot that holds a pose.
-                bool unsaved = (_vrSet != null || _vrTarget == "empty") && GetSlot(_vrSlot) != null;
-                t.text = Pretty(_vrSlot) + (unsaved ? " *" : "");
+                bool hasPose = (_vrSet != null || _vrTarget == "empty") && GetSlot(_vrSlot) != null;
+                t.text = Pretty(_vrSlot) + (hasPose ? " *" : "");
             }
             // Role 0 is "all fingers", and 1 to 5 are single fingers; the selected one gets the ">
             // " marker.

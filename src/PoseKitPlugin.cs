@@ -143,7 +143,7 @@ namespace GT3PoseKit
         /// <summary>
         /// This is 24 MiB, or 24 × 1024 × 1024 bytes.
         /// </summary>
-        private const long MaxSkinImage = 25165824L;
+        private const long MaxSkinImage = 24L * 1024 * 1024;
         private static readonly string[] SkinKinds;
         private static readonly Dictionary<string, string> SkinKindFile;
         private const int TabletPerPage = 12;
@@ -242,8 +242,8 @@ namespace GT3PoseKit
 
         internal PoseData EmptyGesturePose(string slot)
         {
-            PoseData set = EmptySlot(slot);
-            if (set != null) return set;
+            PoseData own = EmptySlot(slot);
+            if (own != null) return own;
             // A gesture with no pose of its own: the Idle pose of the same hand with the gesture's preset applied,
             // cached until the empty-hand set changes.
             bool left = slot.EndsWith("L");
@@ -273,14 +273,14 @@ namespace GT3PoseKit
         // depending on whether the trigger and the thumb are in use.
         private static string GestureFor(FVRViveHand hand)
         {
-            HandInput i = hand.Input;
+            HandInput input = hand.Input;
             // The grip button, or middle and ring curled past 0.65 with pinky past 0.5, counts as
             // holding.
-            bool holding = i.GripPressed || (i.FingerCurl_Middle > 0.65f && i.FingerCurl_Ring > 0.65f && i.FingerCurl_Pinky > 0.5f);
+            bool holding = input.GripPressed || (input.FingerCurl_Middle > 0.65f && input.FingerCurl_Ring > 0.65f && input.FingerCurl_Pinky > 0.5f);
             if (!holding) return "Idle";
             // A trigger touch is enough to show the trigger hold.
-            bool trigger = i.TriggerTouched || i.TriggerFloat > 0.1f || i.FingerCurl_Index > 0.6f;
-            bool thumb = i.TouchpadTouched || i.Secondary2AxisInputTouched || i.AXButtonPressed || i.BYButtonPressed || i.TouchpadPressed || i.FingerCurl_Thumb > 0.5f;
+            bool trigger = input.TriggerTouched || input.TriggerFloat > 0.1f || input.FingerCurl_Index > 0.6f;
+            bool thumb = input.TouchpadTouched || input.Secondary2AxisInputTouched || input.AXButtonPressed || input.BYButtonPressed || input.TouchpadPressed || input.FingerCurl_Thumb > 0.5f;
             // Trigger and thumb both in use is a full grip. Only the trigger in use means the
             // thumb is up.
             if (trigger) return thumb ? "Grip" : "ThumbsUp";
